@@ -1,0 +1,37 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+// The tests change environment settings (the EventLog folder, the service state folder): run them one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    static class Support
+    {
+        // A new empty folder for one test.
+        public static string NewFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "lm-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        // Points Mono's EventLog at a new folder (MONO_EVENTLOG_TYPE=local:DIR) and returns it.
+        public static string NewEventLog()
+        {
+            string dir = NewFolder();
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + dir);
+            return dir;
+        }
+
+        // The text of every entry written to that EventLog folder, oldest first.
+        public static string EventLogText(string dir)
+        {
+            return string.Join("\n", Directory.GetFiles(dir, "*.log", SearchOption.AllDirectories)
+                .OrderBy(f => File.GetLastWriteTimeUtc(f)).ThenBy(f => int.Parse(Path.GetFileNameWithoutExtension(f)))
+                .Select(File.ReadAllText));
+        }
+    }
+}
