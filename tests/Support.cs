@@ -10,6 +10,12 @@ namespace Tests
 {
     static class Support
     {
+        // GenericForm logs to C:\genericformslog.txt and C:\gf_errors.txt: under MONO_IOMAP that is the folder C: of the working folder.
+        static Support()
+        {
+            Directory.CreateDirectory("C:");
+        }
+
         // A new empty folder for one test.
         public static string NewFolder()
         {

@@ -7,9 +7,6 @@ using O2S.Components.PDF4NET;
 using O2S.Components.PDF4NET.Forms;
 using O2S.Components.PDF4NET.PDFFile;
 using O2S.Components.PDF4NET.Graphics;
-using O2S.Components.PDF4NET.Graphics.Fonts;
-using O2S.Components.PDF4NET.Graphics.Shapes;
-using O2S.Components.PDF4NET.Annotations;
 using System.Globalization;
 using System.Resources;
 
@@ -190,10 +187,8 @@ namespace GenericFormsDLL
                                 // The number after NEWROW is 1-based, like NEWPAGE.
                                 int pageToGet = Convert.ToInt32(splitCommand[1]) - 1;
 
-                                // The insert index is computed from pdfDocuments, but pdfDocTemp
-                                // is new and empty, so only index 0 is valid. Once pdfDocuments
-                                // holds two or more pages this index is greater than zero.
-                                pdfDocTemp.Pages.Insert((pdfDocuments.Count > 0 ? pdfDocuments.Count - 1 : 0), template.ExtractPage(pageToGet));
+                                // pdfDocTemp is new and empty, so the page goes in at index 0.
+                                pdfDocTemp.Pages.Insert(0, template.ExtractPage(pageToGet));
 
                                 // add the page to the global collection of documents which makes up our form
                                 pdfDocuments.Add(pdfDocTemp);
