@@ -16,6 +16,9 @@ namespace Tests
             Directory.CreateDirectory("C:");
         }
 
+        // The root of the checkout (the tests run from tests/bin/Debug/net48).
+        public static readonly string RepoRoot = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
+
         // A new empty folder for one test.
         public static string NewFolder()
         {

@@ -475,6 +475,7 @@ public class SimpleService : ServiceBase
                     // Licence revoked
                     this.EventLog.WriteEntry("This licence has been revoked\r\n\r\nThe service will now terminate\r\n\r\nPlease contact Example Software Co to resolve this");
                     this.Stop();
+                    return; // Do nothing else
                 }
                 else
                 {

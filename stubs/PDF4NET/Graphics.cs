@@ -34,6 +34,12 @@ namespace O2S.Components.PDF4NET.Graphics
 
         // Draws the image in the box whose top-left corner is at (x, y), in points from the page's
         // top-left corner, keeping its proportions as keepAspectRatio asks.
+        public void DrawImage(string fileName, double x, double y, double width, double height, double rotation, PDFKeepAspectRatio keepAspectRatio)
+        {
+            using (var image = System.Drawing.Image.FromFile(fileName))
+                DrawImage(image, x, y, width, height, rotation, keepAspectRatio);
+        }
+
         public void DrawImage(System.Drawing.Image image, double x, double y, double width, double height, double rotation, PDFKeepAspectRatio keepAspectRatio)
         {
             var png = new MemoryStream();

@@ -16,15 +16,11 @@ using System.Security.Cryptography;
 using System.Xml.XPath;
 using System.Runtime.InteropServices;
 using O2S.Components.PDF4NET;
-using O2S.Components.PDF4NET.Annotations;
 using O2S.Components.PDF4NET.Forms;
 using O2S.Components.PDF4NET.Graphics;
-using O2S.Components.PDF4NET.Graphics.Shapes;
 // email
 using System.Net.Mail;
 //Compression
-using EACompression.FileCompression;
-using EACompression.Utility;
 
 namespace sysaNor
 {

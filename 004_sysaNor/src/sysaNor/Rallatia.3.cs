@@ -336,17 +336,6 @@ namespace sysaNor
             return returnStatus;
         }
         /// <summary>
-        /// Resolves both paths in full and checks the prefix without regard to case. The separator
-        /// added to the end of the base stops "base2" from matching "base". An empty base means the
-        /// current directory.
-        /// </summary>
-        private static bool IsPathInsideFolder(string baseDir, string path)
-        {
-            string fullBase = Path.GetFullPath(string.IsNullOrEmpty(baseDir) ? "." : baseDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            string fullPath = Path.GetFullPath(path);
-            return fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase);
-        }
-        /// <summary>
         /// Deletes one asset link from a job. The value attribute must be an integer, or
         /// Int32.Parse throws and the message is Failed.
         /// </summary>

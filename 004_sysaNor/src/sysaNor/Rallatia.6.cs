@@ -6,12 +6,7 @@ using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using O2S.Components.PDF4NET;
-using O2S.Components.PDF4NET.FormFillableControl;
-using O2S.Components.PDF4NET.Fonts;
-using O2S.Components.PDF4NET.PDFFormFill;
 using O2S.Components.PDF4NET.Graphics;
-using O2S.Components.PDF4NET.Graphics.Shapes;
-using O2S.Components.PDF4NET.Graphics.Text;
 using O2S.Components.PDF4NET.PDFFile;
 
 namespace sysaNor

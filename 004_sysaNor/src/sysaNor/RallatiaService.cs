@@ -4,11 +4,9 @@ using System.Data.OleDb;
 using System.Data;
 using System.Data.SQLite;
 using System.Text;
-using TCManagement;
 using System.Net.NetworkInformation;
 using System.Collections.Generic;
 using System.Xml;
-using INIEdit;
 
 namespace sysaNor
 {
