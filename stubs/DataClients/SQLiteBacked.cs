@@ -61,6 +61,7 @@ namespace DataClients
             {
                 throw OpenFailed(e);
             }
+            OnStateChange(new StateChangeEventArgs(ConnectionState.Closed, ConnectionState.Open));
         }
 
         // The exception the real client throws when the database cannot be opened.
@@ -71,7 +72,10 @@ namespace DataClients
 
         public override void Close()
         {
+            if (inner.State == ConnectionState.Closed)
+                return;
             inner.Close();
+            OnStateChange(new StateChangeEventArgs(ConnectionState.Open, ConnectionState.Closed));
         }
 
         public override void ChangeDatabase(string databaseName)
