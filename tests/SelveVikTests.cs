@@ -11,14 +11,6 @@ namespace Tests
     // The settings editor on a database the service made and upgraded.
     public class SelveVikTests
     {
-        static SelveVikTests()
-        {
-            // close the editor's message boxes ("Value saved successfully.") as a user would
-            var timer = new Timer { Interval = 100 };
-            timer.Tick += (s, e) => { foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) dialog.Close(); };
-            timer.Start();
-        }
-
         static void ServiceDatabase()
         {
             Support.NewEventLog();
@@ -62,7 +54,8 @@ namespace Tests
             tree.SelectedNode = Parameter(tree, "Forms", "PDFOutput");
             Assert.Equal("PDFOutput", Control<TextBox>(form, "paramName").Text);
             Control<TextBox>(form, "paramValueTextBox").Text = "/tmp/forms";
-            Control<Button>(form, "saveValueButton").PerformClick();
+            using (Support.CloseDialogs())
+                Control<Button>(form, "saveValueButton").PerformClick();
 
             Assert.Equal("/tmp/forms", TestService.ServiceSql("SELECT cValue FROM SystemParam WHERE cParam = 'PDFOutput'"));
             form.Close();

@@ -27,6 +27,19 @@ namespace Tests
             return dir;
         }
 
+        // Closes every modal dialog of this thread (message boxes, MessageForm) soon after it opens, as a user would.
+        public static System.Windows.Forms.Timer CloseDialogs()
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (var dialog in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(f => f.Modal).ToList())
+                    dialog.Close();
+            };
+            timer.Start();
+            return timer;
+        }
+
         // Points Mono's EventLog at a new folder (MONO_EVENTLOG_TYPE=local:DIR) and returns it.
         public static string NewEventLog()
         {
