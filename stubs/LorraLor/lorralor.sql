@@ -22,7 +22,7 @@ CREATE TABLE tblJob (M_JobCode TEXT PRIMARY KEY, PersonnelKey INT, M_LatestStatu
   M_Priority TEXT, M_AppointmentDate DATETIME, M_TargetDate DATETIME, M_SiteKey INT, M_SiteName TEXT,
   M_SiteAddress1 TEXT, M_SiteAddress2 TEXT, M_SiteAddress3 TEXT, M_SiteAddress4 TEXT, M_SitePostCode TEXT,
   M_SiteTelephone TEXT, M_SiteNotes TEXT, M_JobNotes TEXT, M_EngineerNotes TEXT, M_CustomerSignedBy TEXT,
-  M_SoundAlarm TEXT, M_PhotoFileName TEXT, M_PhotoCaption TEXT);
+  M_SoundAlarm TEXT, M_Photo1FileName TEXT, M_Photo1Caption TEXT, M_Photo2FileName TEXT, M_Photo2Caption TEXT);
 CREATE TABLE tblJobStatus (M_StatusKey INT PRIMARY KEY, M_StatusDescription TEXT);
 INSERT INTO tblJobStatus VALUES (1, 'New job'), (2, 'Sent to device'), (3, 'Delivered'), (4, 'Accepted'),
   (5, 'Rejected'), (6, 'Travelling'), (7, 'Working'), (8, 'Complete'), (9, 'Cancelled by engineer'),
@@ -35,8 +35,8 @@ CREATE TABLE tblJobPart (M_JobCode TEXT, M_DisplayOrder INT, M_SourceCode INT, M
   M_Description TEXT, M_Quantity DOUBLE, M_CategoryCode INT, M_SubCategoryCode INT);
 CREATE TABLE tblJobAsset (M_JobCode TEXT, M_TypeCode INT, M_MakeCode INT, M_ModelKey INT, M_SiteAssetCode INT,
   M_TypeDescription TEXT, M_MakeDescription TEXT, M_ModelDescription TEXT, M_Location TEXT, M_SerialNumber TEXT,
-  FaultKey INT, FaultDescription TEXT, ProductKey INT, SiteProductKey INT, M_DisplayAsset TEXT, M_PhotoTaken TEXT,
-  M_PhotoFileName TEXT, M_PhotoCaption TEXT);
+  FaultKey INT, FaultDescription TEXT, ProductKey INT, SiteProductKey INT, M_DisplayAsset TEXT, M_Photo1Taken TEXT,
+  M_Photo1FileName TEXT, M_Photo1Caption TEXT, M_Photo2Taken TEXT, M_Photo2FileName TEXT, M_Photo2Caption TEXT);
 CREATE TABLE tblJobAssetCheck (M_JobCode TEXT, M_MakeCode INT, M_ModelKey INT, M_SiteAssetCode INT, M_CheckKey INT,
   M_OrderKey INT, M_AttributeType TEXT, M_Description TEXT, M_CheckType TEXT, M_Result TEXT, M_TypeCode INT,
   M_Mandatory TEXT);
