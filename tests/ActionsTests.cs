@@ -30,7 +30,7 @@ namespace Tests
             rallatia.updateDBVersion();
             foreach (int user in new[] { 3, 4 })
                 TestService.ServiceSql("INSERT INTO Muser (iUserID, cLocalUserID, cTitle, cFirstName, cSurName, cMobileNumber, lEnabled, cEmail, cStatus, cRouteID) VALUES (@p0, 'dev', '', 'Ann', 'Smith', '', 1, 'a@b', '', '')", user);
-            Lorralor("INSERT INTO tblPersonnel (PersonnelKey, M_FirstName, M_LastName) VALUES (5, 'Ann', 'Smith')");
+            Lorralor("INSERT INTO tblPersonnel (PersonnelKey, M_FirstName, M_LastName, M_DisplayPartPrices, M_AllowPartTransfers) VALUES (5, 'Ann', 'Smith', 'Yes', 'No')");
             Lorralor("INSERT INTO tblUserDevice (M_Device, M_UserID, M_PersonnelKey, M_Status) VALUES ('dev3', 3, 5, 'A'), ('dev4', 4, 6, 'A')");
             Lorralor("INSERT INTO tblJob (M_JobCode, PersonnelKey, M_LatestStatusKey) VALUES ('J1', 5, 2)");
             return rallatia;
@@ -161,6 +161,61 @@ namespace Tests
             Assert.Equal("Yes|J1_1_101.jpg|Plate", Lorralor("SELECT M_Photo1Taken || '|' || M_Photo1FileName || '|' || M_Photo1Caption FROM tblJobAsset"));
             Assert.Equal("%PDF", System.IO.File.ReadAllText(output + "/we_20261213/J1.pdf"));
             Assert.Equal("we_20261213\\J1.pdf|Certificate", Lorralor("SELECT M_FileName || '|' || M_Title FROM tblJobForm"));
+            service.CloseConnections();
+        }
+    
+        [Fact]
+        public void DataAndFilesAreSentToDevicesAndTemplatesDownloaded()
+        {
+            var rallatia = Connector(out var service);
+            Lorralor("INSERT INTO tblCancelReason VALUES (1, 'No access')");
+            using (var client = new System.Net.WebClient())
+                client.UploadData("http://" + server.Address + "/device/file?name=visit_template.pdf", "PUT", new byte[] { 37, 80, 68, 70 });
+            Send(3, "<action action='SENDDATA' value='setup'/>");
+            Send(3, "<action action='SENDFILE' filename='manual.pdf' userid='0'/>");
+            Send(3, "<action action='DOWNLOADFILE' filename='visit_template.pdf'/>");
+            Send(3, "<action action='DOWNLOADFILE' filename='../../escape_template.pdf'/>");
+
+            rallatia.PollInQ();
+            rallatia.SendOutQ();
+
+            Assert.Equal("Processed|Processed|Processed|Failed", Statuses());
+            string inbox = server.Get("/device/inbox?UserID=3");
+            Assert.Contains("No access", inbox);
+            Assert.Contains("NEW_SETUP", inbox);
+            Assert.Contains("downloadfile", server.Get("/device/inbox?UserID=4"));
+            string templates = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')), "PDFTemplates");
+            Assert.Equal("%PDF", System.IO.File.ReadAllText(System.IO.Path.Combine(templates, "visit_template.pdf")));
+            service.CloseConnections();
+        }
+    
+        [Fact]
+        public void FormsBecomeJobProgressAndTheJobsFormsBecomePdfsWhenItIsComplete()
+        {
+            var rallatia = Connector(out var service);
+            string output = Support.NewFolder();
+            rallatia.SetSystemParam("PDFOutput", output);
+            string templates = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')), "PDFTemplates");
+            System.IO.Directory.CreateDirectory(templates);
+            System.IO.File.Copy(GenericFormsTests.Template, System.IO.Path.Combine(templates, "Site visit_template.pdf"), true);
+            // an arrival form: its section first, then the form
+            Send(3, "<action action='SECTION' jobnum='J1'><extra><section userformsID='55' sectionsID='300'><question pdf='S300Q1' answer='2026-12-13 10:30' text='Arrived'/></section></extra></action>");
+            Send(3, "<action action='FORM' jobnum='J1' timestamp='13/12/2026 10:31'><extra><form name='Confirm Arrival' id='55'/></extra></action>");
+            // an additional form for the job, then the job's completion
+            Send(3, "<action action='ADDITIONALSECTION' jobno='J1'><extra><section userformsID='77' pdftype='NEWPAGE_2'><question text='Total' pdf='total' answer='5' type='textbox'/></section></extra></action>");
+            Send(3, "<action action='ADDITIONALFORM' jobno='J1'><extra><form name='Site visit' id='77'/></extra></action>");
+            Send(3, "<action action='COMPLFORM' jobno='J1' date='13/12/2026' time='12:00' value='All done'><extra><form name1='Bob' signengineer='1,1,40,20' signcustomer=''/></extra></action>");
+
+            rallatia.PollInQ();
+            rallatia.SetSystemParam("InQRan", "");
+            rallatia.PollInQ();
+
+            Assert.Equal("Processed|Processed|Processed|Processed|Processed|Processed", Statuses());
+            Assert.Equal("8,13", Lorralor("SELECT group_concat(M_StatusKey) FROM tblJobStatusHistory WHERE M_JobCode = 'J1'"));
+            string pdf = System.IO.Directory.GetFiles(System.IO.Path.Combine(output, "we_20261213"), "J1_*.pdf").Single();
+            using (var document = PdfSharp.Pdf.IO.PdfReader.Open(pdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+                Assert.Equal("5", ((PdfSharp.Pdf.AcroForms.PdfTextField)document.AcroForm.Fields["total"]).Text);
+            Assert.Equal("Site visit", Lorralor("SELECT M_Title FROM tblJobForm WHERE M_JobCode = 'J1'"));
             service.CloseConnections();
         }
     }

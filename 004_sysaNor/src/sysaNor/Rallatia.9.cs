@@ -855,7 +855,7 @@ namespace sysaNor
                     {
                         // The file name is escaped because it is placed inside an attribute value
                         // that is built by hand.
-                        saveOutQMessage((Int32)row["iUserID"], "<data type=\"downloadfile\" filename=\"" + EscapeXML(fileName) + "\" />");
+                        saveOutQMessage((int)(long)row["iUserID"], "<data type=\"downloadfile\" filename=\"" + EscapeXML(fileName) + "\" />");
                     }
                 }
 

@@ -9,9 +9,6 @@ using System.Globalization;
 using System.IO;
 using System.Net.Mail;
 using System.Xml;
-using GenericFormsDLL;
-using O2S.Components.PDF4NET;
-using O2S.Components.PDF4NET.PDFFile;
 
 namespace sysaNor
 {
@@ -471,8 +468,8 @@ namespace sysaNor
         }
 
         /// <summary>
-        /// Brings the SQLite database from its stored version to CurrentDBVersion: the additional forms tables, the
-        /// settings editor's SystemParam columns, the device's minimum connector version, and the system parameters.
+        /// Brings the SQLite database from its stored version to CurrentDBVersion: the additional forms and checklist
+        /// tables, the settings editor's SystemParam columns, the device's minimum connector version, and the system parameters.
         /// </summary>
         public bool upgradeDB()
         {
@@ -489,6 +486,12 @@ namespace sysaNor
                     AdditionalQuestionsTable.onCreate(mservConnection);
                     AdditionalDropdownsTable.onCreate(mservConnection);
                     AdditionalConditionalsTable.onCreate(mservConnection);
+                    // the checklists sent to the devices
+                    new SQLiteCommand("CREATE TABLE Survey (cSurvey TEXT PRIMARY KEY); " +
+                        "CREATE TABLE SurveySection (cSurvey TEXT, cSection TEXT, iOrder INT); " +
+                        "CREATE TABLE SurveyQuestion (cSurvey TEXT, cSection TEXT, cQuestion TEXT, cText TEXT, cType TEXT, iOrder INT); " +
+                        "CREATE TABLE SurveyQuestionType (cSurvey TEXT, cType TEXT, cFormType TEXT); " +
+                        "CREATE TABLE SurveyQuestionTypeValues (cSurvey TEXT, cType TEXT, cDesc TEXT)", mservConnection).ExecuteNonQuery();
                 }
                 if (oldVersion < 2)
                 {
@@ -561,48 +564,28 @@ namespace sysaNor
         }
 
         /// <summary>
-        /// A completed job (COMPLFORM): the job is marked complete with the device's notes, and its job completion
-        /// PDF is filled from the PDFTemplates template with the answers and the two signatures, saved under
-        /// PDFOutput and recorded for the job.
+        /// A completed job (COMPLFORM): the job is marked complete with the device's notes, the sign-off names and
+        /// signatures become the connector's form answers, and the job's additional forms waiting in InQ are turned
+        /// into PDFs from their PDFTemplates templates (a form that fails throws, and the message fails with it).
         /// </summary>
         private string ProcessJobForm(int iUserID, long iMessageID, XmlDocument doc)
         {
             string jobNo = doc.SelectSingleNode("/action/@jobno").Value;
-            DateTime completed = DateTime.ParseExact(doc.SelectSingleNode("/action/@date").Value + " " + doc.SelectSingleNode("/action/@time").Value, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
+            DateTime completed = getDatetime(doc);
             XmlElement form = (XmlElement)doc.SelectSingleNode("/action/extra/form");
             UpdateJobStatus(jobNo, (int)MobileJobStatusCodes.COMPLETE, doc.SelectSingleNode("/action/@value").Value, completed);
 
             formAnswers = new Dictionary<string, string>();
             foreach (XmlAttribute attribute in form.Attributes)
                 formAnswers[attribute.Name] = attribute.Value;
-            formAnswers["jobno"] = jobNo;
             formAnswers["notes"] = doc.SelectSingleNode("/action/@value").Value;
-            foreach (XmlElement question in form.SelectNodes("qs/q|arriveqs/q"))
-                formAnswers[question.ParentNode.Name + question.GetAttribute("M_CheckKey")] = question.GetAttribute("answer");
-
-            string template = installDir + "..\\PDFTemplates\\jobcompletion_template.pdf";
-            if (!File.Exists(template))
-                return InboxItemStatus.Processed.ToString();
             Directory.CreateDirectory(jobPhotoDir);
             foreach (string signature in new[] { "engineersig", "customersig" })
             {
                 formAnswers[signature] = jobJobPhotoDir + jobNo + "_" + signature + ".jpg";
                 ProcessNewSignature(formAnswers[signature], form.GetAttribute(signature == "engineersig" ? "signengineer" : "signcustomer"));
             }
-            PDFDocument pdf = new PDFDocument();
-            PDFFile templateFile = PDFFile.FromFile(template);
-            pdf.Pages.Insert(0, templateFile.ExtractPage(0));
-            templateFile.Close();
-            pdf = PopulateForm(pdf);
-            if (GetSystemParam("FlattenForms").ToUpper() == "YES")
-                pdf.Form.FlattenFormFields();
-            pdf.DocumentInformation = new PDFDocumentInformation { Title = "Job Completion", CreationDate = DateTime.Now };
-
-            string weekending = "we_" + getLastDateOfWeek(completed);
-            Directory.CreateDirectory(GetSystemParam("PDFOutput") + "\\" + weekending);
-            string pdfName = jobNo + "_" + DateTime.Now.Ticks + ".pdf";
-            pdf.Save(GetSystemParam("PDFOutput") + "\\" + weekending + "\\" + pdfName);
-            insertForm(jobNo, weekending + "\\" + pdfName, "Job Completion");
+            ProcessAdditionalForms(iUserID, jobNo, completed);
             return InboxItemStatus.Processed.ToString();
         }
 
