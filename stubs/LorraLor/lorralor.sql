@@ -8,7 +8,7 @@ CREATE TABLE tblCompany (M_VersionLorraLor TEXT, M_VersionRallatia TEXT, M_PDADB
   M_UpdateRejectReason TEXT, M_UpdateSite TEXT, M_UpdateSiteAsset TEXT, M_UpdateAssetCheck TEXT);
 INSERT INTO tblCompany (M_VersionLorraLor, M_VersionRallatia) VALUES ('5.05.01', '5.04');
 
-CREATE TABLE tblPersonnel (PersonnelKey INT PRIMARY KEY, M_FirstName TEXT, M_LastName TEXT, M_MobilePhone TEXT,
+CREATE TABLE tblPersonnel (PersonnelKey INT PRIMARY KEY, M_iUserID INT, M_FirstName TEXT, M_LastName TEXT, M_MobilePhone TEXT,
   M_Email TEXT, M_Password TEXT, M_StartShift DATETIME, M_EndShift DATETIME, M_DisplayPartPrices TEXT,
   M_AllowPartTransfers TEXT, M_UpdateTimes TEXT, M_UpdateFlag TEXT);
 CREATE TABLE tblPersonnelShiftTime (PersonnelKey INT, M_StartShift DATETIME, M_EndShift DATETIME);
@@ -18,8 +18,8 @@ CREATE TABLE tblUserDevice (M_Device TEXT PRIMARY KEY, M_UserID INT, M_Personnel
   M_Password TEXT);
 
 CREATE TABLE tblJob (M_JobCode TEXT PRIMARY KEY, PersonnelKey INT, M_LatestStatusKey INT, M_LatestStatusDescription TEXT,
-  M_LatestStatusNotes TEXT, M_LatestActionDateTime DATETIME, M_JobType TEXT, M_Type TEXT, M_ServiceNumber TEXT,
-  M_Priority TEXT, M_AppointmentDate DATETIME, M_TargetDate DATETIME, M_SiteKey INT, M_SiteName TEXT,
+  M_LatestStatusNotes TEXT, M_LatestActionDateTime DATETIME, M_JobType TEXT, M_Type TEXT, M_ServiceNumber INT,
+  M_Priority TEXT, M_AppointmentDate TEXT, M_TargetDate TEXT, M_SiteKey INT, M_SiteName TEXT, CustName TEXT, EngineerName TEXT,
   M_SiteAddress1 TEXT, M_SiteAddress2 TEXT, M_SiteAddress3 TEXT, M_SiteAddress4 TEXT, M_SitePostCode TEXT,
   M_SiteTelephone TEXT, M_SiteNotes TEXT, M_JobNotes TEXT, M_EngineerNotes TEXT, M_CustomerSignedBy TEXT,
   M_SoundAlarm TEXT, M_Photo1FileName TEXT, M_Photo1Caption TEXT, M_Photo2FileName TEXT, M_Photo2Caption TEXT);
@@ -29,7 +29,7 @@ INSERT INTO tblJobStatus VALUES (1, 'New job'), (2, 'Sent to device'), (3, 'Deli
   (10, 'On hold'), (11, 'Cancelled'), (12, 'Cancel acknowledged'), (13, 'Attended');
 CREATE TABLE tblJobStatusHistory (M_JobCode TEXT, M_ActionDateTime DATETIME, M_StatusKey INT, M_StatusDescription TEXT,
   M_StatusNotes TEXT);
-CREATE TABLE tblJobQuestion (M_JobCode TEXT, M_QuestionKey INT, M_Question TEXT, M_Result TEXT, M_AskFirst TEXT,
+CREATE TABLE tblJobQuestion (M_JobCode TEXT, M_QuestionKey INT, M_Question TEXT, M_Result TEXT, M_AskFirst INT,
   M_Mandatory TEXT);
 CREATE TABLE tblJobPart (M_JobCode TEXT, M_DisplayOrder INT, M_SourceCode INT, M_PartKey INT, M_PartCode TEXT,
   M_Description TEXT, M_Quantity DOUBLE, M_CategoryCode INT, M_SubCategoryCode INT);

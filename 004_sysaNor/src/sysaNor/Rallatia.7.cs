@@ -36,6 +36,7 @@ namespace sysaNor
             bool bSiteAssetUpdate = false;
             bool bPDADBUpdate = false;
             bool bPDADBFull = false;
+            bool bPersonnelUpdate = false;
             bool bSizeTooBigForMessage = false;
             // Path is relative to the install folder; a file left here means the last rebuilt
             // mobile database has not yet been uploaded, so it is retried each poll until the
@@ -81,6 +82,7 @@ namespace sysaNor
                     bSiteUpdate = ((System.DBNull.Value.Equals(dr["M_UpdateSite"]) ? "" : (string)dr["M_UpdateSite"]) == "Yes");
                     bSiteAssetUpdate = ((System.DBNull.Value.Equals(dr["M_UpdateSiteAsset"]) ? "" : (string)dr["M_UpdateSiteAsset"]) == "Yes");
                     bAssetCheckUpdate = ((System.DBNull.Value.Equals(dr["M_UpdateAssetCheck"]) ? "" : (string)dr["M_UpdateAssetCheck"]) == "Yes");
+                    bPersonnelUpdate = ((System.DBNull.Value.Equals(dr["M_UpdatePersonnel"]) ? "" : (string)dr["M_UpdatePersonnel"]) == "Yes");
                 }
             }
             catch (Exception e)
@@ -98,6 +100,11 @@ namespace sysaNor
             }
             // A rebuild can also be asked for through the system parameter, which is cleared once
             // the rebuild has run so it fires only once.
+            if (bPersonnelUpdate)
+            {
+                ProcessPersonnelUpdates();
+                UpdateLorraLorStringField("tblCompany", "M_UpdatePersonnel", "No");
+            }
             uploadRequest = (GetSystemParam("uploadMobile") == "yes");
             
             // Reason and common-fault flags are left out here, because those go to devices as

@@ -541,6 +541,42 @@ namespace sysaNor
 
         #endregion
 
+        /// <summary>
+        /// The engineers flagged in tblPersonnel: an added one becomes a user of the message server (its ID kept in
+        /// M_iUserID) and gets the setup, a changed one has its user and password updated and gets the setup again,
+        /// a deleted one loses its user and queues. Each flag is cleared once handled.
+        /// </summary>
+        private void ProcessPersonnelUpdates()
+        {
+            DataTable personnel = new DataTable();
+            new OleDbDataAdapter(new OleDbCommand("SELECT * FROM tblPersonnel WHERE M_UpdateFlag IN ('Add', 'Update', 'Delete')", accessConnection)).Fill(personnel);
+            foreach (DataRow row in personnel.Rows)
+            {
+                int userID = row["M_iUserID"] == DBNull.Value ? 0 : (int)row["M_iUserID"];
+                switch ((string)row["M_UpdateFlag"])
+                {
+                    case "Add":
+                        userID = CreateMuser(row);
+                        if (userID == 0)
+                            continue;
+                        OleDbCommand cmd = new OleDbCommand("UPDATE tblPersonnel SET M_iUserID = @userid WHERE PersonnelKey = @key", accessConnection);
+                        cmd.Parameters.AddWithValue("@userid", userID);
+                        cmd.Parameters.AddWithValue("@key", row["PersonnelKey"]);
+                        cmd.ExecuteNonQuery();
+                        SendSetup(userID);
+                        break;
+                    case "Update":
+                        UpdateMuser(row);
+                        SendSetup(userID);
+                        break;
+                    case "Delete":
+                        DeleteMuser(userID);
+                        break;
+                }
+                SetUpdateFlag("tblPersonnel", new[] { "PersonnelKey" }, row, " ");
+            }
+        }
+
         #region Forms
 
         /// <summary>

@@ -1,0 +1,104 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Tests
+{
+    // What the service sends to the devices: jobs, cancellations, changes, forms, housekeeping, error mail.
+    public class UpdatesTests : IClassFixture<MessageServerFixture>
+    {
+        private readonly MessageServerFixture server;
+
+        public UpdatesTests(MessageServerFixture server)
+        {
+            this.server = server;
+        }
+
+        sysaNor.Rallatia Connector(out TestService service)
+        {
+            System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("en-GB");
+            Support.NewEventLog();
+            TestService.NewDatabases();
+            service = new TestService();
+            service.Start();
+            TestService.ServiceSql("INSERT INTO SystemParam (cParam, cValue) VALUES ('RallatiaMsgSvr', @p0)", server.Address);
+            service.OpenConnections();
+            var rallatia = service.NewRallatia();
+            rallatia.upgradeDB();
+            rallatia.updateDBVersion();
+            TestService.ServiceSql("INSERT INTO Muser (iUserID, cLocalUserID, cTitle, cFirstName, cSurName, cMobileNumber, lEnabled, cEmail, cStatus, cRouteID) VALUES (3, 'dev3', '', 'Ann', 'Smith', '', 1, 'ann@example.com', '', '')");
+            Lorralor("INSERT INTO tblPersonnel (PersonnelKey, M_FirstName, M_LastName, M_Email, M_MobilePhone, M_Password, M_DisplayPartPrices, M_AllowPartTransfers) VALUES (5, 'Ann', 'Smith', 'ann@example.com', '0700', 'pw', 'Yes', 'No')");
+            Lorralor("INSERT INTO tblUserDevice (M_Device, M_UserID, M_PersonnelKey, M_Status) VALUES ('dev3', 3, 5, 'A')");
+            return rallatia;
+        }
+
+        static object Lorralor(string sql, params object[] values)
+        {
+            return TestService.Sql(TestService.LorraLorFile, sql, values);
+        }
+
+        [Fact]
+        public void AllocatedJobsAreSentAndCancelledOnesDeleted()
+        {
+            var rallatia = Connector(out var service);
+            Lorralor("INSERT INTO tblJob (M_JobCode, PersonnelKey, M_LatestStatusKey, M_SiteKey, M_JobType, M_SiteName, M_JobNotes) VALUES ('J1', 5, 1, 9, 'V', 'Town Hall', 'Boiler'), ('J2', 5, 11, 9, 'V', 'Library', '')");
+            Lorralor("INSERT INTO tblJobQuestion (M_JobCode, M_QuestionKey, M_Question, M_AskFirst) VALUES ('J1', 1, 'Gas off?', 0)");
+
+            rallatia.ProcessNewJobs();
+            rallatia.ProcessCancelledJobs();
+            rallatia.SendOutQ();
+
+            Assert.Equal("2|12", Lorralor("SELECT group_concat(M_LatestStatusKey, '|') FROM tblJob ORDER BY M_JobCode"));
+            string inbox = server.Get("/device/inbox?UserID=3");
+            Assert.Contains("Town Hall", inbox);
+            Assert.Contains("J2", inbox);
+            Assert.Equal(0L, TestService.ServiceSql("SELECT COUNT(*) FROM OutQ WHERE cStatus <> 'Sent'"));
+            service.CloseConnections();
+        }
+    
+        [Fact]
+        public void FlaggedEngineersBecomeUsersOfTheMessageServer()
+        {
+            var rallatia = Connector(out var service);
+            server.Post("/rallatia/xml/userrequest.php", "<MTYNewUserRequest Email='taken@example.com'/>");
+            Lorralor("UPDATE tblCompany SET M_UpdatePersonnel = 'Yes'");
+            Lorralor("INSERT INTO tblPersonnel (PersonnelKey, M_FirstName, M_LastName, M_Email, M_MobilePhone, M_Password, M_DisplayPartPrices, M_AllowPartTransfers, M_UpdateFlag) VALUES " +
+                "(6, 'Bob', 'Jones', 'bob@example.com', '0711', 'pw', 'No', 'No', 'Add'), (7, 'Cy', 'Taken', 'taken@example.com', '0722', 'pw', 'No', 'No', 'Add')");
+
+            rallatia.ProcessUpdates(false);
+            rallatia.SendOutQ();
+
+            int bob = (int)Lorralor("SELECT M_iUserID FROM tblPersonnel WHERE PersonnelKey = 6");
+            Assert.Equal("Bob|Jones|bob@example.com", TestService.ServiceSql("SELECT cFirstName || '|' || cSurName || '|' || cEmail FROM Muser WHERE iUserID = @p0", bob));
+            Assert.Contains("NEW_SETUP", server.Get("/device/inbox?UserID=" + bob));
+            Assert.Contains("bob@example.com", server.Get("/state"));
+            // the address in use gives no user, and the engineer stays flagged for the next tick
+            Assert.Equal("Add", Lorralor("SELECT M_UpdateFlag FROM tblPersonnel WHERE PersonnelKey = 7"));
+            Assert.Equal("No", Lorralor("SELECT M_UpdatePersonnel FROM tblCompany"));
+            service.CloseConnections();
+        }
+
+        [Fact]
+        public void AFullBuildMakesTheMobileDatabaseAndUploadsIt()
+        {
+            var rallatia = Connector(out var service);
+            string db = Path.Combine(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')), "db");
+            Directory.CreateDirectory(db);
+            File.Delete(Path.Combine(db, "rallatia.db3"));
+            File.Delete(Path.Combine(db, "emptyrallatia.db3"));
+            TestService.Sql(Path.Combine(db, "emptyrallatia.db3"), File.ReadAllText(Path.Combine(Support.RepoRoot, "004_sysaNor", "db", "emptyrallatia.sql")));
+            Lorralor("UPDATE tblCompany SET M_PDADB = 'BLD'");
+            Lorralor("INSERT INTO tblPart (M_PartKey, M_PartCode, M_Description, M_UpdateFlag) VALUES (7, 'P7', 'Valve', 'Add'), (8, 'P8', 'Seal', NULL)");
+
+            rallatia.ProcessUpdates(false);
+
+            Assert.Equal(2L, TestService.Sql(Path.Combine(db, "rallatia.db3"), "SELECT COUNT(*) FROM tblPart"));
+            Assert.False(File.Exists(Path.Combine(db, "rallatia.db3.zip")));
+            Assert.Equal("No", Lorralor("SELECT M_PDADB FROM tblCompany"));
+            Assert.Equal(" ", Lorralor("SELECT M_UpdateFlag FROM tblPart WHERE M_PartKey = 7"));
+            Assert.Contains("PARTSDB", string.Join("", TestService.ServiceSql("SELECT group_concat(cMessage) FROM OutQ WHERE iUserID = 3")));
+            service.CloseConnections();
+        }
+    }
+}
