@@ -100,5 +100,51 @@ namespace Tests
             Assert.Contains("PARTSDB", string.Join("", TestService.ServiceSql("SELECT group_concat(cMessage) FROM OutQ WHERE iUserID = 3")));
             service.CloseConnections();
         }
+    
+        [Fact]
+        public void AFormsDatabaseIsBuiltImportedAndItsNewFormsSentToEveryUser()
+        {
+            var rallatia = Connector(out var service);
+            string db = Path.Combine(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')), "db");
+            Directory.CreateDirectory(db);
+            foreach (var file in new[] { "forms.db3", "forms.db" })
+                File.Delete(Path.Combine(db, file));
+            rallatia.SetSystemParam("BuildFormsDB", "Yes");
+
+            Assert.True(rallatia.ProcessBuildFormsDB());
+            string forms3 = Path.Combine(db, "forms.db3");
+            TestService.Sql(forms3, "INSERT INTO forms (ID, name, sendback) VALUES (40, 'Site visit', 1); " +
+                "INSERT INTO sections (ID, formsID, name, title, sort, pdftype) VALUES (41, 40, 'Visit', 'Visit', 1, 'NEWPAGE_1'); " +
+                "INSERT INTO pages (ID, sectionsID, name, sort) VALUES (42, 41, 'Page', 1); " +
+                "INSERT INTO questions (ID, pagesID, text, type, sort, pdf, dropdownname) VALUES (43, 42, 'Name', 'textbox', 1, 'name', '')");
+            rallatia.SetSystemParam("formsdbImport", "TRUE");
+            rallatia.processFormsDB();
+
+            Assert.Equal("FALSE", rallatia.GetSystemParam("formsdbImport"));
+            Assert.Equal(1L, TestService.Sql(Path.Combine(db, "forms.db"), "SELECT COUNT(*) FROM questions"));
+            Assert.Contains("Site visit", (string)TestService.ServiceSql("SELECT group_concat(cMessage) FROM OutQ WHERE iUserID = 3"));
+            service.CloseConnections();
+        }
+    
+        [Fact]
+        public void AnErrorMailReachesTheSmtpServerAndHousekeepingDropsOldMessages()
+        {
+            var rallatia = Connector(out var service);
+            var smtp = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", "-u -W ignore -m smtpd -n -c DebuggingServer 127.0.0.1:2525") { UseShellExecute = false, RedirectStandardOutput = true });
+            System.Threading.Thread.Sleep(1000);
+            foreach (var setting in new[] { "SMTPserver=127.0.0.1", "emailAddress=connector@example.com", "SMTPsendname=Connector", "errorEmail=support@example.com" })
+                rallatia.SetSystemParam(setting.Split('=')[0], setting.Split('=')[1]);
+            TestService.ServiceSql("INSERT INTO InQ (iUserID, dtCreated, dtUpdated, cStatus, cMessage) VALUES (3, @p0, @p0, 'Processed', 'old'), (3, @p0, @p0, 'New', 'waiting')", DateTime.Now.AddDays(-40));
+
+            rallatia.SendErrorMail("General catch: the tick failed");
+            rallatia.PollHouseKeeping();
+
+            smtp.Kill();
+            string mail = smtp.StandardOutput.ReadToEnd();
+            Assert.Contains("support@example.com", mail);
+            Assert.Contains("General catch: the tick failed", mail);
+            Assert.Equal("waiting", TestService.ServiceSql("SELECT group_concat(cMessage) FROM InQ"));
+            service.CloseConnections();
+        }
     }
 }
