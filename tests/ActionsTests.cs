@@ -14,31 +14,19 @@ namespace Tests
             this.server = server;
         }
 
-        // A service past its upgrade, with device user 3 of engineer 5, who has job J1; user 4 has no jobs.
+        // The connector with a second device user 4 (of an engineer without jobs), and job J1 of engineer 5.
         sysaNor.Rallatia Connector(out TestService service)
         {
-            // the connector reads the devices' dates as the UK machines it runs on do
-            System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("en-GB");
-            Support.NewEventLog();
-            TestService.NewDatabases();
-            service = new TestService();
-            service.Start();
-            TestService.ServiceSql("INSERT INTO SystemParam (cParam, cValue) VALUES ('RallatiaMsgSvr', @p0)", server.Address);
-            service.OpenConnections();
-            var rallatia = service.NewRallatia();
-            rallatia.upgradeDB();
-            rallatia.updateDBVersion();
-            foreach (int user in new[] { 3, 4 })
-                TestService.ServiceSql("INSERT INTO Muser (iUserID, cLocalUserID, cTitle, cFirstName, cSurName, cMobileNumber, lEnabled, cEmail, cStatus, cRouteID) VALUES (@p0, 'dev', '', 'Ann', 'Smith', '', 1, 'a@b', '', '')", user);
-            Lorralor("INSERT INTO tblPersonnel (PersonnelKey, M_FirstName, M_LastName, M_DisplayPartPrices, M_AllowPartTransfers) VALUES (5, 'Ann', 'Smith', 'Yes', 'No')");
-            Lorralor("INSERT INTO tblUserDevice (M_Device, M_UserID, M_PersonnelKey, M_Status) VALUES ('dev3', 3, 5, 'A'), ('dev4', 4, 6, 'A')");
+            var rallatia = TestService.Connector(server, out service);
+            TestService.ServiceSql("INSERT INTO Muser (iUserID, cLocalUserID, cTitle, cFirstName, cSurName, cMobileNumber, lEnabled, cEmail, cStatus, cRouteID) VALUES (4, 'dev4', '', 'Cy', 'Jones', '', 1, 'cy@example.com', '', '')");
+            Lorralor("INSERT INTO tblUserDevice (M_Device, M_UserID, M_PersonnelKey, M_Status) VALUES ('dev4', 4, 6, 'A')");
             Lorralor("INSERT INTO tblJob (M_JobCode, PersonnelKey, M_LatestStatusKey) VALUES ('J1', 5, 2)");
             return rallatia;
         }
 
         static object Lorralor(string sql, params object[] values)
         {
-            return TestService.Sql(TestService.LorraLorFile, sql, values);
+            return TestService.Lorralor(sql, values);
         }
 
         void Send(int user, string action)

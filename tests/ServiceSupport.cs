@@ -31,6 +31,31 @@ namespace Tests
             Sql(LorraLorFile, File.ReadAllText(Path.Combine(Support.RepoRoot, "stubs", "LorraLor", "lorralor.sql")));
         }
 
+        // A started service past its upgrade, pointed at the message server, with device user 3 of engineer 5.
+        internal static sysaNor.Rallatia Connector(MessageServerFixture server, out TestService service)
+        {
+            // the connector reads the devices' dates as the UK machines it runs on do
+            System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("en-GB");
+            Support.NewEventLog();
+            NewDatabases();
+            service = new TestService();
+            service.Start();
+            ServiceSql("INSERT INTO SystemParam (cParam, cValue) VALUES ('RallatiaMsgSvr', @p0)", server.Address);
+            service.OpenConnections();
+            var rallatia = service.NewRallatia();
+            rallatia.upgradeDB();
+            rallatia.updateDBVersion();
+            ServiceSql("INSERT INTO Muser (iUserID, cLocalUserID, cTitle, cFirstName, cSurName, cMobileNumber, lEnabled, cEmail, cStatus, cRouteID) VALUES (3, 'dev3', '', 'Ann', 'Smith', '', 1, 'ann@example.com', '', '')");
+            Lorralor("INSERT INTO tblPersonnel (PersonnelKey, M_FirstName, M_LastName, M_Email, M_MobilePhone, M_Password, M_DisplayPartPrices, M_AllowPartTransfers) VALUES (5, 'Ann', 'Smith', 'ann@example.com', '0700', 'pw', 'Yes', 'No')");
+            Lorralor("INSERT INTO tblUserDevice (M_Device, M_UserID, M_PersonnelKey, M_Status) VALUES ('dev3', 3, 5, 'A')");
+            return rallatia;
+        }
+
+        public static object Lorralor(string sql, params object[] values)
+        {
+            return Sql(LorraLorFile, sql, values);
+        }
+
         public static object Sql(string file, string sql, params object[] values)
         {
             using (var conn = new SQLiteConnection("Data Source=" + file))

@@ -17,25 +17,12 @@ namespace Tests
 
         sysaNor.Rallatia Connector(out TestService service)
         {
-            System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("en-GB");
-            Support.NewEventLog();
-            TestService.NewDatabases();
-            service = new TestService();
-            service.Start();
-            TestService.ServiceSql("INSERT INTO SystemParam (cParam, cValue) VALUES ('RallatiaMsgSvr', @p0)", server.Address);
-            service.OpenConnections();
-            var rallatia = service.NewRallatia();
-            rallatia.upgradeDB();
-            rallatia.updateDBVersion();
-            TestService.ServiceSql("INSERT INTO Muser (iUserID, cLocalUserID, cTitle, cFirstName, cSurName, cMobileNumber, lEnabled, cEmail, cStatus, cRouteID) VALUES (3, 'dev3', '', 'Ann', 'Smith', '', 1, 'ann@example.com', '', '')");
-            Lorralor("INSERT INTO tblPersonnel (PersonnelKey, M_FirstName, M_LastName, M_Email, M_MobilePhone, M_Password, M_DisplayPartPrices, M_AllowPartTransfers) VALUES (5, 'Ann', 'Smith', 'ann@example.com', '0700', 'pw', 'Yes', 'No')");
-            Lorralor("INSERT INTO tblUserDevice (M_Device, M_UserID, M_PersonnelKey, M_Status) VALUES ('dev3', 3, 5, 'A')");
-            return rallatia;
+            return TestService.Connector(server, out service);
         }
 
         static object Lorralor(string sql, params object[] values)
         {
-            return TestService.Sql(TestService.LorraLorFile, sql, values);
+            return TestService.Lorralor(sql, values);
         }
 
         [Fact]
@@ -123,6 +110,9 @@ namespace Tests
             Assert.Equal("FALSE", rallatia.GetSystemParam("formsdbImport"));
             Assert.Equal(1L, TestService.Sql(Path.Combine(db, "forms.db"), "SELECT COUNT(*) FROM questions"));
             Assert.Contains("Site visit", (string)TestService.ServiceSql("SELECT group_concat(cMessage) FROM OutQ WHERE iUserID = 3"));
+            // the first additional form switches the devices' additional forms on, with one setup message each
+            Assert.Equal("yes", rallatia.GetSystemParam("AdditionalForms"));
+            Assert.Equal(1L, TestService.ServiceSql("SELECT COUNT(*) FROM OutQ WHERE cMessage LIKE '%NEW_SETUP%'"));
             service.CloseConnections();
         }
     

@@ -23,9 +23,9 @@ namespace sysaNor
         private bool processNewForm(long _id)
         {
             //check whether we are doing added forms yes / no
-            //"AdditionForms" will hold the info (yes / no)
+            //"AdditionalForms" will hold the info (yes / no)
 
-            string formInitial= this.GetSystemParam("AdditionForms");
+            string formInitial= this.GetSystemParam("AdditionalForms");
             // Any value other than exactly "yes", including a missing one, triggers the setup
             // broadcast.
             if (formInitial == null || (formInitial != null && !formInitial.Equals("yes"))) 

@@ -284,6 +284,16 @@ namespace sysaNor
             cmd.ExecuteNonQuery();
         }
 
+        // The New messages of a queue, oldest first.
+        private DataTable NewMessages(string queue)
+        {
+            DataTable messages = new DataTable();
+            SQLiteCommand cmd = new SQLiteCommand("SELECT iMessageId, iUserID, cMessage FROM " + queue + " WHERE cStatus = @cStatus ORDER BY iMessageId", mservConnection);
+            cmd.Parameters.AddWithValue("@cStatus", InboxItemStatus.New.ToString());
+            new SQLiteDataAdapter(cmd).Fill(messages);
+            return messages;
+        }
+
         private string QueueUrl(string page)
         {
             return messageServer + "/rallatia/xml/" + page + "?CompanyID=" + companyID + "&LocationID=" + locationID;
@@ -317,11 +327,7 @@ namespace sysaNor
         /// </summary>
         public void ProcessInQ()
         {
-            DataTable messages = new DataTable();
-            SQLiteCommand cmd = new SQLiteCommand("SELECT iMessageId, iUserID, cMessage FROM InQ WHERE cStatus = @cStatus ORDER BY iMessageId", mservConnection);
-            cmd.Parameters.AddWithValue("@cStatus", InboxItemStatus.New.ToString());
-            new SQLiteDataAdapter(cmd).Fill(messages);
-            foreach (DataRow row in messages.Rows)
+            foreach (DataRow row in NewMessages("InQ").Rows)
             {
                 string status;
                 try
@@ -344,11 +350,7 @@ namespace sysaNor
         /// </summary>
         public void SendOutQ()
         {
-            DataTable messages = new DataTable();
-            SQLiteCommand cmd = new SQLiteCommand("SELECT iMessageId, iUserID, cMessage FROM OutQ WHERE cStatus = @cStatus ORDER BY iMessageId", mservConnection);
-            cmd.Parameters.AddWithValue("@cStatus", InboxItemStatus.New.ToString());
-            new SQLiteDataAdapter(cmd).Fill(messages);
-            foreach (DataRow row in messages.Rows)
+            foreach (DataRow row in NewMessages("OutQ").Rows)
             {
                 try
                 {
