@@ -136,5 +136,27 @@ namespace Tests
             Assert.Equal("waiting", TestService.ServiceSql("SELECT group_concat(cMessage) FROM InQ"));
             service.CloseConnections();
         }
+    
+        [Fact]
+        public void AFailedPostStaysQueuedAndAMissingLorraLorTableIsPassedOver()
+        {
+            var rallatia = Connector(out var service);
+            Lorralor("DROP TABLE tblJobPhoto");
+            Lorralor("INSERT INTO tblJob (M_JobCode, PersonnelKey, M_LatestStatusKey) VALUES ('J1', 5, 2)");
+            server.Post("/device/send?UserID=3", "<MTYMessage><action action='PHOTO2' jobno='J1' date='13/12/2026' time='11:00' value='Meter'><extra>AQI=</extra></action></MTYMessage>");
+            rallatia.PollInQ();
+            long id = rallatia.saveOutQMessage(3, "<data type=\"PARTSDB\"/>");
+            rallatia.SetSystemParam("RallatiaMsgSvr", "127.0.0.1:1");
+
+            service.CloseConnections();
+            service.OpenConnections();
+            service.NewRallatia().SendOutQ();
+
+            Assert.Equal("Processed", TestService.ServiceSql("SELECT cStatus FROM InQ"));
+            Assert.Equal("J1-2.jpg|Meter", Lorralor("SELECT M_Photo2FileName || '|' || M_Photo2Caption FROM tblJob"));
+            Assert.Equal("New", TestService.ServiceSql("SELECT cStatus FROM OutQ WHERE iMessageId = @p0", id));
+            Assert.Contains("SendOutQ: message " + id, (string)TestService.ServiceSql("SELECT group_concat(cErrorMessage) FROM Errorlog"));
+            service.CloseConnections();
+        }
     }
 }
