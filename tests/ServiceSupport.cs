@@ -31,6 +31,15 @@ namespace Tests
             Sql(LorraLorFile, File.ReadAllText(Path.Combine(Support.RepoRoot, "stubs", "LorraLor", "lorralor.sql")));
         }
 
+        // A started service pointed at the given message server.
+        public static TestService StartService(string messageServer)
+        {
+            var service = new TestService();
+            service.Start();
+            ServiceSql("INSERT INTO SystemParam (cParam, cValue) VALUES ('RallatiaMsgSvr', @p0)", messageServer);
+            return service;
+        }
+
         // A started service past its upgrade, pointed at the message server, with device user 3 of engineer 5.
         internal static sysaNor.Rallatia Connector(MessageServerFixture server, out TestService service)
         {
@@ -38,9 +47,7 @@ namespace Tests
             System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("en-GB");
             Support.NewEventLog();
             NewDatabases();
-            service = new TestService();
-            service.Start();
-            ServiceSql("INSERT INTO SystemParam (cParam, cValue) VALUES ('RallatiaMsgSvr', @p0)", server.Address);
+            service = StartService(server.Address);
             service.OpenConnections();
             var rallatia = service.NewRallatia();
             rallatia.upgradeDB();

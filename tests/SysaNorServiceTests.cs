@@ -16,15 +16,6 @@ namespace Tests
             this.server = server;
         }
 
-        // A started service on fresh databases, pointed at the given message server.
-        static TestService StartService(string log, string messageServer)
-        {
-            var service = new TestService();
-            service.Start();
-            TestService.ServiceSql("INSERT INTO SystemParam (cParam, cValue) VALUES ('RallatiaMsgSvr', @p0)", messageServer);
-            return service;
-        }
-
         [Fact]
         public void OnStartMakesItsDatabaseChecksLorraLorAndWritesItsVersion()
         {
@@ -63,7 +54,7 @@ namespace Tests
         {
             string log = Support.NewEventLog();
             TestService.NewDatabases();
-            var service = StartService(log, server.Address);
+            var service = TestService.StartService(server.Address);
             server.Post("/device/send?UserID=7", "<MTYMessage><action action='VERSION' minConnectorVer='5.5.0'/></MTYMessage>");
 
             service.Tick();
@@ -96,7 +87,7 @@ namespace Tests
                     context.Response.OutputStream.Write(body, 0, body.Length);
                     context.Response.Close();
                 });
-                var service = StartService(log, "127.0.0.1:" + port);
+                var service = TestService.StartService("127.0.0.1:" + port);
 
                 service.Tick();
                 listener.Stop();
@@ -118,7 +109,7 @@ namespace Tests
         {
             Support.NewEventLog();
             TestService.NewDatabases();
-            var service = StartService(null, server.Address);
+            var service = TestService.StartService(server.Address);
             service.OpenConnections();
             var rallatia = service.NewRallatia();
 
@@ -136,7 +127,7 @@ namespace Tests
         {
             Support.NewEventLog();
             TestService.NewDatabases();
-            var service = StartService(null, server.Address);
+            var service = TestService.StartService(server.Address);
             service.OpenConnections();
             var rallatia = service.NewRallatia();
 
@@ -156,7 +147,7 @@ namespace Tests
         {
             Support.NewEventLog();
             TestService.NewDatabases();
-            var service = StartService(null, server.Address);
+            var service = TestService.StartService(server.Address);
             service.OpenConnections();
             var rallatia = service.NewRallatia();
             rallatia.upgradeDB();

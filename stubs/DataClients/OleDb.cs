@@ -144,13 +144,11 @@ namespace System.Data.OleDb
         }
     }
 
+    // OleDbDataAdapter.Update builds its own commands, so the builder only has to exist.
     public sealed class OleDbCommandBuilder
     {
         public OleDbCommandBuilder(OleDbDataAdapter adapter)
         {
-            DataAdapter = adapter;
         }
-
-        public OleDbDataAdapter DataAdapter { get; }
     }
 }
