@@ -98,13 +98,13 @@ namespace sysaNor
                     dr.Close();
                 }
             }
-            // A rebuild can also be asked for through the system parameter, which is cleared once
-            // the rebuild has run so it fires only once.
             if (bPersonnelUpdate)
             {
                 ProcessPersonnelUpdates();
                 UpdateLorraLorStringField("tblCompany", "M_UpdatePersonnel", "No");
             }
+            // A rebuild can also be asked for through the system parameter, which is cleared once
+            // the rebuild has run so it fires only once.
             uploadRequest = (GetSystemParam("uploadMobile") == "yes");
             
             // Reason and common-fault flags are left out here, because those go to devices as
