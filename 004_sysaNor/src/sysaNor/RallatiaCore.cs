@@ -611,12 +611,13 @@ namespace sysaNor
             string jobNo = doc.SelectSingleNode("/action/@jobno").Value;
             DateTime completed = getDatetime(doc);
             XmlElement form = (XmlElement)doc.SelectSingleNode("/action/extra/form");
-            UpdateJobStatus(jobNo, (int)MobileJobStatusCodes.COMPLETE, doc.SelectSingleNode("/action/@value").Value, completed);
+            string notes = doc.SelectSingleNode("/action/@value").Value;
+            UpdateJobStatus(jobNo, (int)MobileJobStatusCodes.COMPLETE, notes, completed);
 
             formAnswers = new Dictionary<string, string>();
             foreach (XmlAttribute attribute in form.Attributes)
                 formAnswers[attribute.Name] = attribute.Value;
-            formAnswers["notes"] = doc.SelectSingleNode("/action/@value").Value;
+            formAnswers["notes"] = notes;
             Directory.CreateDirectory(jobPhotoDir);
             foreach (string signature in new[] { "engineersig", "customersig" })
             {
