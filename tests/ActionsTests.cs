@@ -153,6 +153,22 @@ namespace Tests
         }
     
         [Fact]
+        public void AFormPdfFromADeviceIsSavedInTheJobPhotoFolder()
+        {
+            var rallatia = Connector(out var service);
+            string pdf = System.IO.Directory.CreateDirectory("/tmp/lm-tests/JobPhotos").FullName + "/K7_cert.pdf";
+            System.IO.File.Delete(pdf);
+            server.Post("/device/send?UserID=3", "<MTYMessage><formpdf wid='K7_cert'>JVBERi0xLjQK</formpdf></MTYMessage>");
+            server.Post("/device/send?UserID=3", "<MTYMessage><formpdf wid='../x'>JVBERi0xLjQK</formpdf></MTYMessage>");
+
+            rallatia.PollInQ();
+
+            Assert.Equal("Processed|Failed", Statuses());
+            Assert.Equal("%PDF-1.4\n", System.IO.File.ReadAllText(pdf));
+            service.CloseConnections();
+        }
+
+        [Fact]
         public void DataAndFilesAreSentToDevicesAndTemplatesDownloaded()
         {
             var rallatia = Connector(out var service);

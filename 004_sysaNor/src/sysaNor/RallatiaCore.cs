@@ -323,7 +323,7 @@ namespace sysaNor
         }
 
         /// <summary>
-        /// Runs every New message of InQ through ProcessAction, oldest first, and stores the result as its status.
+        /// Runs every New message of InQ through ProcessAction (a form PDF through ProcessPDF), oldest first, and stores the result as its status.
         /// </summary>
         public void ProcessInQ()
         {
@@ -334,7 +334,9 @@ namespace sysaNor
                 {
                     XmlDocument message = new XmlDocument();
                     message.LoadXml((string)row["cMessage"]);
-                    status = ProcessAction((int)row["iUserID"], (long)row["iMessageId"], message.SelectSingleNode("/MTYMessage/action").OuterXml);
+                    XmlNode formpdf = message.SelectSingleNode("/MTYMessage/formpdf");
+                    status = formpdf != null ? ProcessPDF((int)row["iUserID"], (long)row["iMessageId"], formpdf.OuterXml)
+                        : ProcessAction((int)row["iUserID"], (long)row["iMessageId"], message.SelectSingleNode("/MTYMessage/action").OuterXml);
                 }
                 catch (Exception ex)
                 {
