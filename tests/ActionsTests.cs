@@ -158,8 +158,8 @@ namespace Tests
             var rallatia = Connector(out var service);
             string pdf = System.IO.Directory.CreateDirectory("/tmp/lm-tests/JobPhotos").FullName + "/K7_cert.pdf";
             System.IO.File.Delete(pdf);
-            server.Post("/device/send?UserID=3", "<MTYMessage><formpdf wid='K7_cert'>JVBERi0xLjQK</formpdf></MTYMessage>");
-            server.Post("/device/send?UserID=3", "<MTYMessage><formpdf wid='../x'>JVBERi0xLjQK</formpdf></MTYMessage>");
+            Send(3, "<formpdf wid='K7_cert'>JVBERi0xLjQK</formpdf>");
+            Send(3, "<formpdf wid='../x'>JVBERi0xLjQK</formpdf>");
 
             rallatia.PollInQ();
 
