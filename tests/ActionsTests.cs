@@ -153,6 +153,42 @@ namespace Tests
         }
     
         [Fact]
+        public void AFileThatCannotBeWrittenFailsItsMessage()
+        {
+            var rallatia = Connector(out var service);
+            Lorralor("INSERT INTO tblJobAsset (M_JobCode, M_SiteAssetCode) VALUES ('J1', 101)");
+            // a folder where each file should go
+            foreach (var name in new[] { "K8.pdf", "J1-3.jpg", "J1_2_101.jpg" })
+                System.IO.Directory.CreateDirectory("/tmp/lm-tests/JobPhotos/" + name);
+            Send(3, "<formpdf wid='K8'>JVBERi0xLjQK</formpdf>");
+            Send(3, "<action action='PHOTO3' jobno='J1' date='13/12/2026' time='11:00' value='Boiler'><extra>CQk=</extra></action>");
+            Send(3, "<action action='AssetPhoto_2_101' jobno='J1' date='13/12/2026' time='11:05' value='Plate'><extra>CQk=</extra></action>");
+
+            rallatia.PollInQ();
+
+            foreach (var name in new[] { "K8.pdf", "J1-3.jpg", "J1_2_101.jpg" })
+                System.IO.Directory.Delete("/tmp/lm-tests/JobPhotos/" + name);
+            Assert.Equal("Failed|Failed|Failed", Statuses());
+            service.CloseConnections();
+        }
+
+        [Fact]
+        public void AJobIsResetByItsJobAttributeAndASentMessageIsQueuedAgain()
+        {
+            var rallatia = Connector(out var service);
+            long sent = rallatia.saveOutQMessage(3, "<data type=\"PARTSDB\"/>");
+            Send(3, "<action action='RESETJOB' job='J1' value='13' date='13/12/2026' time='10:15'/>");
+            Send(3, "<action action='RESENDMESSAGE' id='" + sent + "'/>");
+
+            rallatia.PollInQ();
+
+            Assert.Equal("Processed|Processed", Statuses());
+            Assert.Equal(13, Lorralor("SELECT M_LatestStatusKey FROM tblJob WHERE M_JobCode = 'J1'"));
+            Assert.Equal(2L, TestService.ServiceSql("SELECT COUNT(*) FROM OutQ WHERE cMessage LIKE '%PARTSDB%'"));
+            service.CloseConnections();
+        }
+
+        [Fact]
         public void AFormPdfFromADeviceIsSavedInTheJobPhotoFolder()
         {
             var rallatia = Connector(out var service);
@@ -193,6 +229,31 @@ namespace Tests
             service.CloseConnections();
         }
     
+        [Fact]
+        public void AFailedAdditionalFormFailsNoEarlierMessage()
+        {
+            var rallatia = Connector(out var service);
+            // a section of another form, then a form with no sections of its own, then the job's completion
+            Send(3, "<action action='ADDITIONALSECTION' jobno='J1'><extra><section userformsID='88' pdftype='NEWPAGE_1'><question text='Total' pdf='total' answer='5' type='textbox'/></section></extra></action>");
+            Send(3, "<action action='ADDITIONALFORM' jobno='J1'><extra><form name='Site visit' id='77'/></extra></action>");
+            Send(3, "<action action='COMPLFORM' jobno='J1' date='13/12/2026' time='12:00' value='All done'><extra><form name1='Bob' signengineer='' signcustomer=''/></extra></action>");
+
+            rallatia.PollInQ();
+
+            Assert.Equal("Additional Section", TestService.ServiceSql("SELECT cStatus FROM InQ ORDER BY iMessageId LIMIT 1"));
+            Assert.Equal("Failed", TestService.ServiceSql("SELECT cStatus FROM InQ ORDER BY iMessageId LIMIT 1 OFFSET 1"));
+            service.CloseConnections();
+        }
+
+        [Fact]
+        public void ASignatureThatFitsTheCanvasIsDrawnAtItsOwnSize()
+        {
+            // one stroke 200 wide, from x 100 to 300, on the 250 x 67 canvas of a job's signature
+            var signature = new sysaNor.SignatureControl(250, 67, "100,10,300,50");
+
+            Assert.True(signature.image.GetPixel(190, 38).R < 128);
+        }
+
         [Fact]
         public void FormsBecomeJobProgressAndTheJobsFormsBecomePdfsWhenItIsComplete()
         {

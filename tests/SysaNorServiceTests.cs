@@ -22,7 +22,7 @@ namespace Tests
             string log = Support.NewEventLog();
             TestService.NewDatabases();
 
-            new TestService().Start();
+            Assert.True(new TestService().Start());
 
             Assert.True(File.Exists(Path.Combine(TestService.DbFolder, "mserv.db3")));
             Assert.Equal(6L, TestService.ServiceSql("SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name IN ('SystemParam', 'Muser', 'InQ', 'OutQ', 'MuserJob', 'Errorlog')"));
@@ -38,8 +38,10 @@ namespace Tests
             string log = Support.NewEventLog();
             TestService.NewDatabases();
             TestService.Sql(TestService.LorraLorFile, "UPDATE tblCompany SET M_VersionLorraLor = '5.04.9'");
-            new TestService().Start();
+            // a start that asked for a stop neither stamps the shared database nor starts its timer
+            Assert.False(new TestService().Start());
             Assert.Contains("This version of LorraLorMobile needs LorraLor 5.05. Found version 5.04.9", Support.EventLogText(log));
+            Assert.Equal("5.04", TestService.Sql(TestService.LorraLorFile, "SELECT M_VersionRallatia FROM tblCompany"));
 
             log = Support.NewEventLog();
             File.Delete(TestService.LorraLorFile);

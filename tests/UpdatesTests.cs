@@ -29,16 +29,17 @@ namespace Tests
         public void AllocatedJobsAreSentAndCancelledOnesDeleted()
         {
             var rallatia = Connector(out var service);
-            Lorralor("INSERT INTO tblJob (M_JobCode, PersonnelKey, M_LatestStatusKey, M_SiteKey, M_JobType, M_SiteName, M_JobNotes) VALUES ('J1', 5, 1, 9, 'V', 'Town Hall', 'Boiler'), ('J2', 5, 11, 9, 'V', 'Library', '')");
+            Lorralor("INSERT INTO tblJob (M_JobCode, PersonnelKey, M_LatestStatusKey, M_SiteKey, M_JobType, M_SiteName, M_JobNotes) VALUES ('J1', 5, 1, 9, 'V', 'Town Hall', 'Boiler'), ('J2', 5, 11, 9, 'V', 'Library', ''), ('J3', 5, 1, 9, NULL, 'Depot', '')");
             Lorralor("INSERT INTO tblJobQuestion (M_JobCode, M_QuestionKey, M_Question, M_AskFirst) VALUES ('J1', 1, 'Gas off?', 0)");
 
             rallatia.ProcessNewJobs();
             rallatia.ProcessCancelledJobs();
             rallatia.SendOutQ();
 
-            Assert.Equal("2|12", Lorralor("SELECT group_concat(M_LatestStatusKey, '|') FROM tblJob ORDER BY M_JobCode"));
+            Assert.Equal("2|12|2", Lorralor("SELECT group_concat(M_LatestStatusKey, '|') FROM tblJob ORDER BY M_JobCode"));
             string inbox = server.Get("/device/inbox?UserID=3");
             Assert.Contains("Town Hall", inbox);
+            Assert.Contains("Depot", inbox);
             Assert.Contains("J2", inbox);
             Assert.Equal(0L, TestService.ServiceSql("SELECT COUNT(*) FROM OutQ WHERE cStatus <> 'Sent'"));
             service.CloseConnections();
@@ -76,15 +77,23 @@ namespace Tests
             File.Delete(Path.Combine(db, "emptyrallatia.db3"));
             TestService.Sql(Path.Combine(db, "emptyrallatia.db3"), File.ReadAllText(Path.Combine(Support.RepoRoot, "004_sysaNor", "db", "emptyrallatia.sql")));
             Lorralor("UPDATE tblCompany SET M_PDADB = 'BLD'");
-            Lorralor("INSERT INTO tblPart (M_PartKey, M_PartCode, M_Description, M_UpdateFlag) VALUES (7, 'P7', 'Valve', 'Add'), (8, 'P8', 'Seal', NULL)");
+            Lorralor("INSERT INTO tblPart (M_PartKey, M_PartCode, M_Description, M_UpdateFlag) VALUES (7, 'P7', 'Valve & seal', 'Add'), (8, 'P8', 'Seal', NULL)");
+            Lorralor("INSERT INTO tblAssetCheck (M_ModelKey, M_CheckKey, M_CheckType, M_Description) VALUES (1, 1, '1', 'Valve A) left')");
 
             rallatia.ProcessUpdates(false);
 
             Assert.Equal(2L, TestService.Sql(Path.Combine(db, "rallatia.db3"), "SELECT COUNT(*) FROM tblPart"));
+            Assert.Equal("Valve &amp; seal", TestService.Sql(Path.Combine(db, "rallatia.db3"), "SELECT M_Description FROM tblPart WHERE M_PartKey = 7"));
+            Assert.Equal("Valve A) left", TestService.Sql(Path.Combine(db, "rallatia.db3"), "SELECT M_Description FROM tblAssetCheck"));
             Assert.False(File.Exists(Path.Combine(db, "rallatia.db3.zip")));
             Assert.Equal("No", Lorralor("SELECT M_PDADB FROM tblCompany"));
             Assert.Equal(" ", Lorralor("SELECT M_UpdateFlag FROM tblPart WHERE M_PartKey = 7"));
             Assert.Contains("PARTSDB", string.Join("", TestService.ServiceSql("SELECT group_concat(cMessage) FROM OutQ WHERE iUserID = 3")));
+            // a build that fails part way leaves the mobile database free for the next one
+            Lorralor("DROP TABLE tblSite");
+            Lorralor("UPDATE tblCompany SET M_PDADB = 'BLD'");
+            rallatia.ProcessUpdates(false);
+            Assert.Equal(0L, TestService.Sql(Path.Combine(db, "rallatia.db3"), "DELETE FROM tblPart; SELECT COUNT(*) FROM tblPart"));
             service.CloseConnections();
         }
     
@@ -113,6 +122,11 @@ namespace Tests
             // the first additional form switches the devices' additional forms on, with one setup message each
             Assert.Equal("yes", rallatia.GetSystemParam("AdditionalForms"));
             Assert.Equal(1L, TestService.ServiceSql("SELECT COUNT(*) FROM OutQ WHERE cMessage LIKE '%NEW_SETUP%'"));
+            // a new revision of the form replaces the old one
+            TestService.Sql(Path.Combine(db, "forms.db"), "UPDATE forms SET revision = 2 WHERE _id = 40");
+            File.SetLastWriteTime(Path.Combine(db, "forms.db"), DateTime.Now.AddMinutes(1));
+            rallatia.processFormsDB();
+            Assert.Equal(2L, TestService.ServiceSql("SELECT revision FROM AdditionalForms WHERE _id = 40"));
             service.CloseConnections();
         }
     

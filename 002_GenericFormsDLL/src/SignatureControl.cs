@@ -5,7 +5,7 @@ namespace GenericFormsDLL
 {
     /// <summary>
     /// Builds the bitmap and draws every segment during construction, so image is complete once the
-    /// constructor returns; GraphicsHandle and SignaturePen are never disposed here.
+    /// constructor returns; GraphicsHandle and SignaturePen are disposed once it is drawn.
     /// </summary>
     public class SignatureControl
     {        
@@ -40,9 +40,17 @@ namespace GenericFormsDLL
                 
             // Must run before DrawSignature, which draws through GraphicsHandle created here.
             LoadBackgroundImage();
-            LoadString(signature);
+            try
+            {
+                LoadString(signature);
 
-            DrawSignature();
+                DrawSignature();
+            }
+            finally
+            {
+                GraphicsHandle.Dispose();
+                SignaturePen.Dispose();
+            }
         }
 
         private void DrawSignature()

@@ -39,6 +39,8 @@ public class SimpleService : ServiceBase
 
     protected int validationCounter = 0;
     protected Boolean valid = false;
+    // Set while the service is paused or asked to stop: a tick that ends then leaves the timer off.
+    protected Boolean halted = false;
 
     public SimpleService()
     {
@@ -51,11 +53,13 @@ public class SimpleService : ServiceBase
 
     protected override void OnContinue()
     {
+        halted = false;
         timer.Enabled = true;
     }
 
     protected override void OnPause()
     {
+        halted = true;
         timer.Enabled = false;
     }
 
@@ -83,17 +87,20 @@ public class SimpleService : ServiceBase
             FileInfo file = new FileInfo(sharedDBPath);
             sharedDBDirectory = file.DirectoryName;
 
-            // Stop only asks the service manager to stop, so OnStart keeps running the later
-            // steps; each later block has its own catch so those failures are logged too.
+            // Stop only asks the service manager to stop, so OnStart keeps running the checks;
+            // each has its own catch so those failures are logged too. A requested stop is kept
+            // in halted, which ends OnStart before the shared database is written.
             if (!File.Exists(sharedDBPath))
             {
                 EventLog.WriteEntry("Failed to locate shared database at " + sharedDBPath + " Please check your app config file");
+                halted = true;
                 this.Stop();
             }
         }
         catch (Exception x)
         {
             EventLog.WriteEntry("Failed to determine shared database directory. Please check your app config file. \r\n" + x.ToString());
+            halted = true;
             this.Stop();
         }
 
@@ -108,6 +115,7 @@ public class SimpleService : ServiceBase
         catch (Exception x)
         {
             EventLog.WriteEntry("Failed to initialise connection to LorraLor shared database:\r\n" + x.ToString());
+            halted = true;
             this.Stop();
         }
 
@@ -298,10 +306,15 @@ public class SimpleService : ServiceBase
                     {
                         EventLog.WriteEntry("SQLExpress DB -  Import Aborted: \r\n" + x.Message);
                     }
+                    finally
+                    {
+                        conn.Close();
+                    }
                 }
                 catch (Exception x)
                 {
                     EventLog.WriteEntry("Failed to created SQLite database:\r\n " + x.Message);
+                    halted = true;
                     this.Stop();
                 }
             }
@@ -314,6 +327,7 @@ public class SimpleService : ServiceBase
         catch (Exception x)
         {
             EventLog.WriteEntry("Failed to initialise connection to SQLite database: \r\n" + x.ToString());
+            halted = true;
             this.Stop();
         }
 
@@ -329,12 +343,14 @@ public class SimpleService : ServiceBase
             if (servLifeVersion.Substring(0, 4) != "5.05")
             {
                 EventLog.WriteEntry("LorraLor version is incorrect. This version of LorraLorMobile needs LorraLor 5.05. Found version " + servLifeVersion);
+                halted = true;
                 this.Stop();
             }
         }
         catch (Exception x)
         {
             EventLog.WriteEntry("Failed to check LorraLor version:\r\n" + x.ToString());
+            halted = true;
             this.Stop();
         }
 
@@ -355,14 +371,15 @@ public class SimpleService : ServiceBase
         catch (Exception x)
         {
             EventLog.WriteEntry("Failed to check LorraLorMobile version:\r\n" + x.ToString());
+            halted = true;
             this.Stop();
         }
 
         // OK we made it this far. Update LorraLorMobile version in shared database
+        if (halted)
+            return;
         try
         {
-            // The version is written as 5.05 even when the checks above have asked for a stop,
-            // because Stop does not end OnStart.
             System.Data.OleDb.OleDbCommand cmdwrite = new System.Data.OleDb.OleDbCommand("UPDATE tblCompany SET M_VersionRallatia = @version", accessConnection);
             cmdwrite.Parameters.AddWithValue("@version", "5.05");
             accessConnection.Open();
@@ -372,6 +389,7 @@ public class SimpleService : ServiceBase
         catch (Exception x)
         {
             EventLog.WriteEntry("Setting LorraLorMobile version number in shared database failed:\r\n" + x.ToString());
+            halted = true;
             this.Stop();
         }
 
@@ -386,15 +404,17 @@ public class SimpleService : ServiceBase
         catch (Exception x)
         {
             EventLog.WriteEntry("Creating site assets directory:\r\n" + x.ToString());
+            halted = true;
             this.Stop();
         }
 
         // Finally we made it let's kick it all off
-        timer.Enabled = true;
+        timer.Enabled = !halted;
     }
 
     protected override void OnStop()
     {
+        halted = true;
         timer.Enabled = false;
         EventLog.WriteEntry("Service Terminating..");
     }
@@ -491,8 +511,8 @@ public class SimpleService : ServiceBase
                     if (debugMode)
                         EventLog.WriteEntry("Licence validation failure");
                     OnTimerCleanUp();
-                    // OnTimerCleanUp has already enabled the timer, so this line does no more.
-                    timer.Enabled = true;
+                    // OnTimerCleanUp has already set the timer, so this line does no more.
+                    timer.Enabled = !halted;
                     return; // Do nothing else
                 }
             }
@@ -516,7 +536,7 @@ public class SimpleService : ServiceBase
                     {
                         // with previously seen error
                         OnTimerCleanUp();
-                        timer.Enabled = true;
+                        timer.Enabled = !halted;
                         return; // Do nothing else
                     }
                 }
@@ -622,7 +642,7 @@ public class SimpleService : ServiceBase
         mservConnection.Close();
         try
         {
-            timer.Enabled = true;
+            timer.Enabled = !halted;
         }
         catch (Exception x)
         {

@@ -54,11 +54,13 @@ namespace sysaNor
             int ret = 0;
             // Each call opens its own connection to the file and replaces any connection already
             // on the command.
-            SQLiteConnection dbcircuitbreakers = new SQLiteConnection("Data Source=" + dbpath + ";");
-            cmd.Connection = dbcircuitbreakers;
-            dbcircuitbreakers.Open();
-            ret = cmd.ExecuteNonQuery();
-            dbcircuitbreakers.Close();
+            using (SQLiteConnection dbcircuitbreakers = new SQLiteConnection("Data Source=" + dbpath + ";"))
+            {
+                cmd.Connection = dbcircuitbreakers;
+                dbcircuitbreakers.Open();
+                ret = cmd.ExecuteNonQuery();
+                dbcircuitbreakers.Close();
+            }
             return ret;
         }
 
@@ -75,15 +77,19 @@ namespace sysaNor
 
         public static DataRowCollection Query(string dbpath, SQLiteCommand cmd)
         {
-            SQLiteConnection db = new SQLiteConnection("Data Source=" + dbpath + ";");
-            cmd.Connection = db;
-            SQLiteDataAdapter da = new SQLiteDataAdapter(cmd);
-            SQLiteCommandBuilder ev = new SQLiteCommandBuilder(da);
-            DataTable table = new DataTable();
-            db.Open();
-            da.Fill(table);
-            db.Close();
-            return table.Rows;
+            using (SQLiteConnection db = new SQLiteConnection("Data Source=" + dbpath + ";"))
+            {
+                cmd.Connection = db;
+                using (SQLiteDataAdapter da = new SQLiteDataAdapter(cmd))
+                using (SQLiteCommandBuilder ev = new SQLiteCommandBuilder(da))
+                {
+                    DataTable table = new DataTable();
+                    db.Open();
+                    da.Fill(table);
+                    db.Close();
+                    return table.Rows;
+                }
+            }
         }
 
         public static DataRowCollection Query(SQLiteCommand cmd)
@@ -101,15 +107,17 @@ namespace sysaNor
         }
         public static DataTable QueryTable(string dbpath, SQLiteCommand cmd)
         {
-            SQLiteConnection db = new SQLiteConnection("Data Source=" + dbpath + ";");
-            cmd.Connection = db;
-            SQLiteDataAdapter da = new SQLiteDataAdapter(cmd);
-            SQLiteCommandBuilder ev = new SQLiteCommandBuilder(da);
-            DataTable table = new DataTable();
-            db.Open();
-            da.Fill(table);
-            db.Close();
-            return table;
+            using (SQLiteConnection db = new SQLiteConnection("Data Source=" + dbpath + ";"))
+            {
+                cmd.Connection = db;
+                SQLiteDataAdapter da = new SQLiteDataAdapter(cmd);
+                SQLiteCommandBuilder ev = new SQLiteCommandBuilder(da);
+                DataTable table = new DataTable();
+                db.Open();
+                da.Fill(table);
+                db.Close();
+                return table;
+            }
         }
 
         public static bool SaveSystemParameter(string dbpath, string name, string value)

@@ -379,6 +379,8 @@ namespace sysaNor
 				SQLiteDataAdapter dataAdapter = new SQLiteDataAdapter(cmd);
 				DataTable formSecDataTable = new DataTable();
 				dataAdapter.Fill(formSecDataTable);
+				dataAdapter.Dispose();
+				cmd.Dispose();
 				
 				foreach (System.Data.DataRow row in formSecDataTable.Rows)
 				{					

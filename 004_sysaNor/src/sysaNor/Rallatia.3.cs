@@ -144,11 +144,16 @@ namespace sysaNor
 
                             // Both flags are enabled only when the system parameter is "YES",
                             // compared without regard to case.
-                            retPDF = form.PopulateForm(new XmlDocument(), fin, pdfDoc, new GenericForm.ConnectorPopulateForm(this.PopulateForm), ref formAnswers, new GenericForm.ConnectorCommand(this.FormCommand), GetSystemParam("FlattenForms").ToUpper() == "YES", GetSystemParam("DebugForms").ToUpper() == "YES");
-
-                            // The template is closed once populating is done; retPDF is a separate
-                            // document that is still saved below.
-                            pdfDoc.Close();
+                            try
+                            {
+                                retPDF = form.PopulateForm(new XmlDocument(), fin, pdfDoc, new GenericForm.ConnectorPopulateForm(this.PopulateForm), ref formAnswers, new GenericForm.ConnectorCommand(this.FormCommand), GetSystemParam("FlattenForms").ToUpper() == "YES", GetSystemParam("DebugForms").ToUpper() == "YES");
+                            }
+                            finally
+                            {
+                                // The template is closed once populating is done, or has failed;
+                                // retPDF is a separate document that is still saved below.
+                                pdfDoc.Close();
+                            }
 
                             if (retPDF != null)
                             {
@@ -206,7 +211,7 @@ namespace sysaNor
                     // Mark this one as failed and all following additional forms
                     WriteErrorLog("ProcessAdditionalForms: iMessageId=" + Convert.ToString((long)dr["iMessageId"]) + " exception: " + ex.ToString());
                     updateInQStatus((long)dr["iMessageId"], InboxItemStatus.Failed.ToString());
-                    SQLiteCommand cmd3 = new SQLiteCommand(@"UPDATE InQ SET cStatus='Failed' WHERE cStatus!='Processed' AND cStatus !='Failed' AND iUserID=@iUserID AND iMessageID<@iMessageId", mservConnection);
+                    SQLiteCommand cmd3 = new SQLiteCommand(@"UPDATE InQ SET cStatus='Failed' WHERE cStatus='Additional Form' AND iUserID=@iUserID AND iMessageID>@iMessageId", mservConnection);
                     cmd3.Parameters.AddWithValue("@iUserID", iUserID);
                     cmd3.Parameters.AddWithValue("@iMessageId", (long)dr["iMessageId"]);
                     cmd3.ExecuteNonQuery();
@@ -734,9 +739,9 @@ namespace sysaNor
 
             try
             {
-                // The timestamp is parsed as a date string here, and on failure the date becomes
-                // today. So ldate is never empty by the time the next block runs.
-                if (ldate == "" | ldate == string.Empty) ldate = DateTime.Parse(doc.SelectSingleNode(@"action/@timestamp").Value).ToString(@"dd/MM/yyyy");
+                // A timestamp that is not in milliseconds is parsed as a date string here, and on
+                // failure the date becomes today. A millisecond one is left to the next block.
+                if ((ldate == "" | ldate == string.Empty) && !long.TryParse(doc.SelectSingleNode(@"action/@timestamp").Value, out long ms)) ldate = DateTime.Parse(doc.SelectSingleNode(@"action/@timestamp").Value).ToString(@"dd/MM/yyyy");
             }
             catch (Exception)
             {

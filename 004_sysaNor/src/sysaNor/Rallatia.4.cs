@@ -37,17 +37,17 @@ namespace sysaNor
 
             MailAddress from = new MailAddress(oemailAddress, oSMTPsendname);
             MailAddress to = new MailAddress(emailAddress, emailAddress);
-            MailMessage message = new MailMessage(from, to);
-            message.Subject = oemailSubject.Replace("@orderRef", orderRef);
-            message.Body = oemailBody.Replace("@orderRef", orderRef);
+            using (MailMessage message = new MailMessage(from, to))
+            using (SmtpClient client = new SmtpClient(oSMTPserver))
+            {
+                message.Subject = oemailSubject.Replace("@orderRef", orderRef);
+                message.Body = oemailBody.Replace("@orderRef", orderRef);
 
-            SmtpClient client = new SmtpClient(oSMTPserver);
+                // Include credentials if the server requires them.
+                client.Credentials = new NetworkCredential(oSMTPusername, oSMTPpassword);
 
-            // Include credentials if the server requires them.
-            client.Credentials = new NetworkCredential(oSMTPusername, oSMTPpassword);
-
-            client.Send(message);
-
+                client.Send(message);
+            }
         }
         private string ProcessPDF(int iUserID, long iMessageID, string sMessage)
         {
@@ -77,13 +77,16 @@ namespace sysaNor
 
             try
             {
-                FileStream FSfile = new FileStream(filename, FileMode.Create, FileAccess.Write);
-                FSfile.Write(bytedata, 0, bytedata.Length);
-                FSfile.Close();
+                using (FileStream FSfile = new FileStream(filename, FileMode.Create, FileAccess.Write))
+                {
+                    FSfile.Write(bytedata, 0, bytedata.Length);
+                    FSfile.Close();
+                }
             }
             catch (Exception ex)
             {
                 this.WriteErrorLog(ex.Message);
+                return ("Failed");
             }
 
             return status;
@@ -171,13 +174,16 @@ namespace sysaNor
 
                 try
                 {
-                    FileStream FSfile = new FileStream(filename, FileMode.Create, FileAccess.Write);
-                    FSfile.Write(bytedata, 0, bytedata.Length);
-                    FSfile.Close();
+                    using (FileStream FSfile = new FileStream(filename, FileMode.Create, FileAccess.Write))
+                    {
+                        FSfile.Write(bytedata, 0, bytedata.Length);
+                        FSfile.Close();
+                    }
                 }
                 catch (Exception ex)
                 {
                     this.WriteErrorLog(ex.Message);
+                    return ("Failed");
                 }
             }
             UpdateJobPhotoCaption(jobno, phototype, photofilename, value);
@@ -450,13 +456,16 @@ namespace sysaNor
                 try
                 {
 
-                    FileStream FSfile = new FileStream(filename, FileMode.Create, FileAccess.Write);
-                    FSfile.Write(bytedata, 0, bytedata.Length);
-                    FSfile.Close();
+                    using (FileStream FSfile = new FileStream(filename, FileMode.Create, FileAccess.Write))
+                    {
+                        FSfile.Write(bytedata, 0, bytedata.Length);
+                        FSfile.Close();
+                    }
                 }
                 catch (Exception ex)
                 {
                     this.WriteErrorLog(ex.Message);
+                    return ("Failed");
                 }
             }
             UpdateJobAssetPhotoDetails(jobno, phototype, photofilename, value, assetcode);
@@ -502,6 +511,7 @@ namespace sysaNor
             catch (Exception ex)
             {
                 this.WriteErrorLog(ex.Message);
+                return (false);
             }
             return (true);
         }
@@ -553,6 +563,7 @@ namespace sysaNor
                 catch (Exception ex)
                 {
                     this.WriteErrorLog(ex.Message);
+                    return 0;
                 }
                 ResetUserPassword(newUserID, (string)userRow["M_Password"]);
             }
@@ -567,7 +578,7 @@ namespace sysaNor
             //Load Device table
             DataTable tblDevice = dsDevice.Tables.Add("Device");
             tblDevice.Columns.Add("M_Device", typeof(string));
-            tblDevice.Columns.Add("M_UserID", typeof(Int16));
+            tblDevice.Columns.Add("M_UserID", typeof(Int32));
             tblDevice.Columns.Add("M_Status", typeof(string));
             DataColumn[] deviceKeys = new DataColumn[1];
             deviceKeys[0] = tblDevice.Columns["M_Device"];
@@ -586,7 +597,7 @@ namespace sysaNor
                     devUID= devUID.Substring(0, devUID.IndexOf("@"));
                     DataRow rsDevice = tblDevice.NewRow();
                     rsDevice["M_Device"] = devUID;
-                    rsDevice["M_UserID"] = Convert.ToInt16(devnode.Attributes["userid"].InnerText);
+                    rsDevice["M_UserID"] = Convert.ToInt32(devnode.Attributes["userid"].InnerText);
                     rsDevice["M_Status"] = devnode.Attributes["status"].InnerText;
                     tblDevice.Rows.Add(rsDevice);
                 }
@@ -636,7 +647,7 @@ namespace sysaNor
                 {
                     DataRow rsDevice = dsResource.Tables[0].NewRow();
                     rsDevice["M_Device"] = (string)rsDev["M_Device"];
-                    rsDevice["M_Userid"] = (Int16)rsDev["M_Userid"];
+                    rsDevice["M_Userid"] = (Int32)rsDev["M_Userid"];
                     rsDevice["M_Status"] = (string)rsDev["M_Status"];
                     rsDevice["M_PersonnelKey"] = 1;
                     dsResource.Tables[0].Rows.Add(rsDevice);
@@ -645,7 +656,7 @@ namespace sysaNor
                 {
                     foreach (DataRow row in foundRows)
                     {
-                        if ((int)row["M_Userid"] != (Int16)rsDev["M_Userid"]) row["M_Userid"] = (Int16)rsDev["M_Userid"];
+                        if ((int)row["M_Userid"] != (Int32)rsDev["M_Userid"]) row["M_Userid"] = (Int32)rsDev["M_Userid"];
                         if (System.DBNull.Value.Equals(row["M_Status"])) row["M_Status"] = (string)rsDev["M_Status"];
                         else if ((string)row["M_Status"] != (string)rsDev["M_Status"]) row["M_Status"] = (string)rsDev["M_Status"];
                     }
@@ -658,7 +669,7 @@ namespace sysaNor
                     DataRow rsMUser2 = dsMuser.Tables[0].NewRow();
                     rsMUser2["cLocalUserID"] = (string)rsDev["M_Device"];
                     rsMUser2["cmobilenumber"] = (string)rsDev["M_Device"];
-                    rsMUser2["iUserID"] = (Int16)rsDev["M_Userid"];
+                    rsMUser2["iUserID"] = (Int32)rsDev["M_Userid"];
                     rsMUser2["cmobilenumber"] = (string)rsDev["M_Device"];
                     rsMUser2["cEmail"] = (string)rsDev["M_Device"] + "@SL";
                     rsMUser2["cTitle"] = "";
@@ -858,7 +869,6 @@ namespace sysaNor
                  viewerStartProcess.StartInfo.FileName = installDir + "\\jre6\\bin\\java.exe";
                  viewerStartProcess.StartInfo.Arguments = pcOutputParms;
                  viewerStartProcess.Start();
-                 viewerStartProcess.WaitForExit();
                  string output = "";
                  try
                  {
@@ -868,6 +878,7 @@ namespace sysaNor
                  {
                      this.WriteErrorLog(ex.Message);
                  }
+                 viewerStartProcess.WaitForExit();
              }
              catch (Exception ex)
              {

@@ -36,9 +36,8 @@ namespace sysaNor
 
             try
             {
-                // If this throws after the transaction has begun, the connection is left open and
-                // the transaction is not committed. Later calls that open the same connection
-                // would then fail.
+                // If this throws after the transaction has begun, the catch rolls it back and
+                // closes the connection, so later calls can open it again.
                 conn.Open();
                 SQLTrans = conn.BeginTransaction();
                 cmd.ExecuteNonQuery();
@@ -56,6 +55,9 @@ namespace sysaNor
             catch (Exception e)
             {
                 WriteErrorLog("CreateFormSection:" + cmd.CommandText + "\r\n" + e.ToString());
+                if (SQLTrans != null)
+                    SQLTrans.Rollback();
+                conn.Close();
             }
 
             return rowID;
@@ -92,6 +94,9 @@ namespace sysaNor
             catch (Exception e)
             {
                 WriteErrorLog("CreateFormPage:" + cmd.CommandText + "\r\n" + e.ToString());
+                if (SQLTrans != null)
+                    SQLTrans.Rollback();
+                conn.Close();
             }
 
             return rowID;
@@ -135,6 +140,9 @@ namespace sysaNor
             catch (Exception e)
             {
                 WriteErrorLog("CreateFormQuestion:" + cmd.CommandText + "\r\n" + e.ToString());
+                if (SQLTrans != null)
+                    SQLTrans.Rollback();
+                conn.Close();
             }
 
             return rowID;
@@ -159,6 +167,7 @@ namespace sysaNor
             catch (Exception e)
             {
                 WriteErrorLog("DeleteFormQuestion:" + cmd.CommandText + "\r\n" + e.ToString());
+                conn.Close();
             }
         }
 
@@ -190,6 +199,7 @@ namespace sysaNor
             catch (Exception e)
             {
                 WriteErrorLog("DeleteFormPage:" + cmd.CommandText + "\r\n" + e.ToString());
+                conn.Close();
             }
 
         }
@@ -220,6 +230,7 @@ namespace sysaNor
             catch (Exception e)
             {
                 WriteErrorLog("DeleteFormSection:" + cmd.CommandText + "\r\n" + e.ToString());
+                conn.Close();
             }
 
         }
@@ -252,6 +263,7 @@ namespace sysaNor
             catch (Exception e)
             {
                 WriteErrorLog("DeleteForm:" + cmd.CommandText + "\r\n" + e.ToString());
+                conn.Close();
             }
         }
 
@@ -297,8 +309,7 @@ namespace sysaNor
             }
 
             // All table copies share one transaction, committed once at the end. An early return
-            // skips the commit, so the connection is left open and the writes made so far are
-            // never committed.
+            // rolls back the writes made so far and closes the connection first.
             SQLiteTransaction SQLTrans;
             try
             {
@@ -326,6 +337,8 @@ namespace sysaNor
             catch (Exception tblSiteAssetProblem)
             {
                 WriteErrorLog("ProcessMobileRallatia: tblSiteAsset:" + tblSiteAssetProblem.ToString());
+                SQLTrans.Rollback();
+                mConnection.Close();
                 return false;
             }
 
@@ -340,6 +353,8 @@ namespace sysaNor
             catch (Exception sitesProblem)
             {
                 WriteErrorLog("ProcessMobileRallatia: Sites:" + sitesProblem.ToString());
+                SQLTrans.Rollback();
+                mConnection.Close();
                 return false;
             }
 
@@ -355,6 +370,8 @@ namespace sysaNor
             catch (Exception tblAssetCheckProblem)
             {
                 WriteErrorLog("ProcessMobileRallatia: tblSiteAsset:" + tblAssetCheckProblem.ToString());
+                SQLTrans.Rollback();
+                mConnection.Close();
                 return false;
             }
 
@@ -382,6 +399,8 @@ namespace sysaNor
             catch (Exception assetMakeProblem)
             {
                 WriteErrorLog("ProcessMobileRallatia: Asset makes:" + assetMakeProblem.ToString());
+                SQLTrans.Rollback();
+                mConnection.Close();
                 return false;
             }
 
@@ -395,6 +414,8 @@ namespace sysaNor
             catch (Exception partsProblem)
             {
                 WriteErrorLog("ProcessMobileRallatia: Parts:" + partsProblem.ToString());
+                SQLTrans.Rollback();
+                mConnection.Close();
                 return false;
             }
 
@@ -408,6 +429,8 @@ namespace sysaNor
             catch (Exception partMakeProblem)
             {
                 WriteErrorLog("ProcessMobileRallatia: Part makes:" + partMakeProblem.ToString());
+                SQLTrans.Rollback();
+                mConnection.Close();
                 return false;
             }
 
@@ -458,13 +481,14 @@ namespace sysaNor
             {
                 // Only check type "1" rows are rewritten. Their description is reordered from
                 // "name (x) more" to "name - more (x)", e.g. "Valve (A) left" becomes "Valve -
-                // left (A)". The rewrite happens only when a ")" follows the first "(".
+                // left (A)". The rewrite happens only when a ")" follows the first "(" and the
+                // label does not start with it.
                 if (((String)dataRow["M_CheckType"]).Equals("1"))
                 {
                     String label = (String)dataRow["M_Description"];
                     int s = label.IndexOf("(");
                     int f = label.IndexOf(")");
-                    if (f > s)
+                    if (s > 0 && f > s)
                     {
                         // Substring(0, s - 1) drops the character just before "(", which assumes a
                         // single space separates the name from the bracket.

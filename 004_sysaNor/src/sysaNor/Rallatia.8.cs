@@ -237,7 +237,7 @@ namespace sysaNor
                     // OleDbDataReader indexer falls back to a case-insensitive name match, so both
                     // find the same column.
                     xmlChild.SetAttribute("SignName", (System.DBNull.Value.Equals(readerJob["EngineerName"])) ? "" : (string)readerJob["Engineername"]);
-                    // A null M_SiteKey, PersonnelKey or M_JobType makes its cast throw. The outer
+                    // A null M_SiteKey or PersonnelKey makes its cast throw. The outer
                     // try has no catch, so that exception leaves this method after the finally
                     // closes the reader.
                     xmlChild.SetAttribute("M_SiteKey", Convert.ToString((int)readerJob["M_SiteKey"]));
@@ -259,7 +259,7 @@ namespace sysaNor
                         xmlChild.SetAttribute("M_ServiceNumber", Convert.ToString((int)readerJob["M_ServiceNumber"]));
                     }
 
-                    xmlChild.SetAttribute("M_JobType", formatXMLString((string)readerJob["M_JobType"]));
+                    xmlChild.SetAttribute("M_JobType", formatXMLString((System.DBNull.Value.Equals(readerJob["M_JobType"])) ? "" : (string)readerJob["M_JobType"]));
 
                     //form
                     XmlElement formXml = xmlDoc.CreateElement("form");

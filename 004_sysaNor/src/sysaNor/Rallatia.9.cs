@@ -775,8 +775,8 @@ namespace sysaNor
         private string formatXMLString(string s)
         {
             string code = string.Empty;
-            code = System.Text.RegularExpressions.Regex.Replace(code, "&", "&amp;");
-            code = System.Text.RegularExpressions.Regex.Replace(s, "<", "&lt;");
+            code = System.Text.RegularExpressions.Regex.Replace(s, "&", "&amp;");
+            code = System.Text.RegularExpressions.Regex.Replace(code, "<", "&lt;");
             code = System.Text.RegularExpressions.Regex.Replace(code, ">", "&gt;");
             code = System.Text.RegularExpressions.Regex.Replace(code, "'", "&apos;");
             code = System.Text.RegularExpressions.Regex.Replace(code, "\"", "&quot;");

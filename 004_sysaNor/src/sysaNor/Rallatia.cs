@@ -314,7 +314,7 @@ namespace sysaNor
 
         private bool ProcessResetJob(XmlDocument doc)
         {
-            string jobNo = doc.SelectSingleNode("/action/@jobno").Value;
+            string jobNo = doc.SelectSingleNode("/action/@jobno")?.Value;
             if (jobNo == null || jobNo == "")
                 jobNo = doc.SelectSingleNode("/action/@job").Value;
             string status = doc.SelectSingleNode("/action/@value").Value;
@@ -417,7 +417,7 @@ namespace sysaNor
                 param2.Value = iUserId;
                 userMinver.ExecuteNonQuery();
             }
-            catch (SqlException ex)
+            catch (SQLiteException ex)
             {
                 WriteErrorLog("UpdateUserAppVersion: " + ex.Message);                
             }
@@ -439,7 +439,7 @@ namespace sysaNor
                 param2.Value = iUserId;
                 userMinver.ExecuteNonQuery();
             }
-            catch (SqlException ex)
+            catch (SQLiteException ex)
             {
                 WriteErrorLog("UpdateUserAppVersion: " + ex.Message);                
             }

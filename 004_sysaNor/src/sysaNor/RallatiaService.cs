@@ -296,6 +296,7 @@ namespace sysaNor
                         switch (pair.Value)
                         {
                             case "delete":
+                            case "update":
                                 if (doDebug) WriteErrorLog("Found action: " + pair.Value + " on formID " + pair.Key);
                                 deleteForm(pair.Key);
                                 break;
@@ -306,6 +307,7 @@ namespace sysaNor
                         switch (pair.Value)
                         {
                             case "add":
+                            case "update":
                                 if (doDebug) WriteErrorLog("Found action: " + pair.Value + " on formID " + pair.Key);
                                 processNewForm(pair.Key);
                                 break;
@@ -366,7 +368,7 @@ namespace sysaNor
         /// <summary>
         /// Builds form id to action: "add" for a form id and revision in the forms file with no
         /// matching row in AdditionalForms, "delete" for an AdditionalForms row whose id and
-        /// revision are not in the forms file.
+        /// revision are not in the forms file, "update" for an id that is both.
         /// </summary>
         public Dictionary<long, string> getChangedForms()
         {
@@ -438,11 +440,10 @@ namespace sysaNor
                     {
                         case 0:                            
                             // A revision change lists the same id in both passes; it becomes
-                            // "delete" here, and processFormsDB then deletes it and does not add
-                            // it back in the same run.
+                            // "update" here, and processFormsDB then deletes it and adds it back.
                             if (changedForms.ContainsKey((Int64)checkReader[0]))
                             {
-                                changedForms[(Int64)checkReader[0]] = "delete";
+                                changedForms[(Int64)checkReader[0]] = "update";
                             }
                             else
                             {
@@ -670,7 +671,8 @@ namespace sysaNor
             finally
             {
                 formsdb.Close();
-                formsdb3.Close();
+                if (formsdb3 != null)
+                    formsdb3.Close();
             }
             SetSystemParam("formsdbImport", "FALSE");
             return true;

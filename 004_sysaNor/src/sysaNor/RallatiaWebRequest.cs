@@ -56,13 +56,13 @@ namespace sysaNor
 
             foreach (DictionaryEntry item in this.xmlDocs)
             {
-                // This part ends with an extra CRLF and boundary of its own, so the next part's
-                // opening delimiter comes straight after it. Only the outer XML is sent, without
-                // any declaration.
+                // Like the other parts, this one ends where the next part's opening delimiter or
+                // the closing delimiter begins. Only the outer XML is sent, without any
+                // declaration.
                 postDataStream.AddRange(Encoding.UTF8.GetBytes("\r\n--" + this.postBoundary + "\r\n" +
                     "Content-Disposition: form-data; name=\"" + (string)item.Key + "\"; filename=\"" + (string)item.Key + ".xml\";" +
                     "\r\n" +
-                    "Content-Type: text/plain\r\n\r\n" + ((XmlDocument)item.Value).InnerXml + "\r\n--" + this.postBoundary));
+                    "Content-Type: text/plain\r\n\r\n" + ((XmlDocument)item.Value).InnerXml));
             }
 
             foreach (DictionaryEntry item in this.files)
@@ -135,21 +135,23 @@ namespace sysaNor
                 using (HttpWebResponse webResponse = (HttpWebResponse)request.GetResponse())
                 {
                     Stream newStream = webResponse.GetResponseStream();
-                    // FileMode.Create truncates an existing file. The stream is not in a using
-                    // block, so if a read throws, it stays open until finalized.
-                    FileStream fileStream = new FileStream(filename, FileMode.Create);
-                    byte[] buf = new byte[4096];
-                    int readBytes = newStream.Read(buf, 0, buf.Length);
-
-                    while (readBytes > 0)
+                    // FileMode.Create truncates an existing file. The using block closes the
+                    // stream if a read throws.
+                    using (FileStream fileStream = new FileStream(filename, FileMode.Create))
                     {
-                        fileStream.Write(buf, 0, readBytes);
-                        readBytes = newStream.Read(buf, 0, buf.Length);
-                    }
+                        byte[] buf = new byte[4096];
+                        int readBytes = newStream.Read(buf, 0, buf.Length);
 
-                    newStream.Close();
-                    fileStream.Close();
-                    ret = true;
+                        while (readBytes > 0)
+                        {
+                            fileStream.Write(buf, 0, readBytes);
+                            readBytes = newStream.Read(buf, 0, buf.Length);
+                        }
+
+                        newStream.Close();
+                        fileStream.Close();
+                        ret = true;
+                    }
                 }
             }
             catch (Exception)

@@ -31,8 +31,8 @@ namespace sysaNor
         private int height = 0;
 
         /// <summary>
-        /// The minima start at the target width and height, not at the data, so a stroke lying
-        /// wholly beyond the canvas still leaves the minimum at width or height.
+        /// The minima start above any coordinate, so the strokes' own minimum is found even when
+        /// they lie wholly beyond the canvas.
         /// </summary>
         public SignatureControl(int width, int height, string signature)
         {
@@ -40,8 +40,8 @@ namespace sysaNor
             decimal newHeight = 1;
             int oldWidth = 0;
             int oldMaxHeight = 0;
-            int oldMinWidth = width;
-            int oldMinHeight = height;
+            int oldMinWidth = int.MaxValue;
+            int oldMinHeight = int.MaxValue;
 
             this.width = width;
             this.height = height;
@@ -106,9 +106,9 @@ namespace sysaNor
 
             this.Points = new ArrayList(this.NewPoints);
 
-            // This pass runs on shifted points but keeps the maxima from the first pass, which are
-            // still the larger ones. So the measured extent stays the old maximum minus the new
-            // minimum (0), not the shifted span.
+            // This pass measures the shifted points again, so the extent is the shifted span.
+            oldWidth = 0;
+            oldMaxHeight = 0;
             for (int i = 0; i < this.Points.Count; i++)
             {
                 newLine = (SignatureControl.LineToDraw)this.Points[i];
@@ -198,6 +198,8 @@ namespace sysaNor
 
             this.LoadBackgroundImage(); 
             this.DrawSignature();                        
+            this.GraphicsHandle.Dispose();
+            this.SignaturePen.Dispose();
         }
 
         private void DrawSignature()
