@@ -77,6 +77,36 @@ namespace Tests
         }
 
         [Fact]
+        public void DatesAreWrittenWithTheirTimeAndIgnoredAnswersAreNotWritten()
+        {
+            var pdf = Fill("<form><section pdftype='NEWPAGE_1'><question text='When' pdf='name' answer='2026-12-13 10:30:00' type='datetime'/></section>" +
+                "<section pdftype='NEWPAGE_2'><question text='Total' pdf='total' answer='**IGNORE**' type='textbox'/></section></form>");
+
+            Assert.Equal("13/12/2026 10:30", Text(pdf, "name"));
+            Assert.Equal("", Text(pdf, "total"));
+        }
+
+        [Fact]
+        public void OneGenericFormFillsTwoFormsWithoutLogsAndWithoutASignatureAnswer()
+        {
+            foreach (var log in new[] { "C:/gf_errors.txt", "C:/genericformslog.txt" })
+                File.Delete(log);
+            var doc = new XmlDocument();
+            doc.LoadXml("<form><section pdftype='NEWPAGE_1'><question text='Name' pdf='name' answer='Ann' type='textbox'/></section></form>");
+            var answers = new Dictionary<string, string>();
+            PDFFile template = PDFFile.FromFile(Template);
+            var form = new GenericForm();
+
+            form.PopulateForm(doc, doc.DocumentElement, template, d => d, ref answers, args => { }, false);
+            PDFDocument second = form.PopulateForm(doc, doc.DocumentElement, template, d => d, ref answers, args => { }, false);
+            template.Close();
+
+            Assert.Equal(1, second.Pages.Count);
+            Assert.False(File.Exists("C:/gf_errors.txt"));
+            Assert.False(File.Exists("C:/genericformslog.txt"));
+        }
+
+        [Fact]
         public void FlattenedFormKeepsNoFields()
         {
             var pdf = Fill("<form><section pdftype='NEWPAGE_2'><question text='Total' pdf='total' answer='5' type='textbox'/></section></form>", true);

@@ -86,9 +86,9 @@ namespace GenericFormsDLL
         public PDFDocument PopulateForm(XmlDocument doc, XmlNode formNode, PDFFile template, ConnectorPopulateForm ConPopForm, ref Dictionary<string, string> formAnswers, ConnectorCommand ConCommand, bool flattenPDF, bool debug)
         {
             debugMode = debug;
-            // debugMode is forced on after the assignment, so the debug argument has no effect and
-            // both log files are always written.
-            debugMode = true;
+            // A second call on the same instance starts again from no pages.
+            pdfDocuments.Clear();
+            currentPage = null;
             // Assign form answers globally to the class
             globalAnswers = formAnswers;
             // Retrieve all of the sections
@@ -263,9 +263,8 @@ namespace GenericFormsDLL
                     currentType = DecodeXML(question.Attributes["type"].Value);
                     WriteToLog("q=" + currentQuestion + " pdf=" + pdfValue + " a=" + currentAnswer + " type=" + currentType);
 
-                    // With ||, a question is skipped only when both answer and pdf are
-                    // "**IGNORE**". A question with just one of them ignored is still processed.
-                    if (currentAnswer != "**IGNORE**" || pdfValue != "**IGNORE**") // skip actual ignore fields
+                    // A question is skipped when either its answer or its pdf is "**IGNORE**".
+                    if (currentAnswer != "**IGNORE**" && pdfValue != "**IGNORE**") // skip actual ignore fields
                     {
                         // The pdf attribute is a ";"-separated list of instructions run left to
                         // right. Each instruction sees the currentAnswer and currentField left by
@@ -480,10 +479,8 @@ namespace GenericFormsDLL
                             }
                             else
                             {
-                                // The sentinel compared here is spelled "**INGORE**", not
-                                // "**IGNORE**", so an "**IGNORE**" instruction falls through to a
-                                // field lookup instead.
-                                if (command == "**INGORE**")
+                                // An "**IGNORE**" instruction is passed over, not looked up as a field.
+                                if (command == "**IGNORE**")
                                 {
                                     continue;
                                 }
@@ -540,7 +537,7 @@ namespace GenericFormsDLL
                                                     // The answer must be exactly "yyyy-MM-dd HH:mm:ss".
                                                     // Anything else leaves the field unchanged.
                                                     DateTime dt1 = DateTime.ParseExact(currentAnswer, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-                                                    ((PDFTextBoxField)currentField).Value = dt1.ToString("dd/MM/yyyy") + dt1.ToString("HH:mm");
+                                                    ((PDFTextBoxField)currentField).Value = dt1.ToString("dd/MM/yyyy") + " " + dt1.ToString("HH:mm");
                                                 }
                                                 catch (Exception ex)
                                                 {
@@ -1111,7 +1108,7 @@ namespace GenericFormsDLL
                                                         ((PDFCheckBoxField)currentPage.Form.Fields[pdfValue + "-Yes"]).Checked = true;
                                                     }
                                                 }
-                                                else if (currentAnswer.Substring(0, 1).ToUpper() == "N")
+                                                else if (currentAnswer.Substring(0, 1).ToUpper() == "N" && !currentAnswer.ToUpper().StartsWith("NI"))
                                                 {
                                                     if (currentPage.Form.Fields[pdfValue + "-No"] != null)
                                                     {
@@ -1218,8 +1215,10 @@ namespace GenericFormsDLL
                             {
                                 WriteErrorLog("Failed, throwing exception to fail form");
                                 WriteErrorLog(ex3.ToString());
-                                // When all three attempts fail, the form is aborted. Because of
-                                // this throw, the temporary file is not closed or deleted.
+                                // When all three attempts fail, the form is aborted, once the
+                                // temporary file is closed and deleted.
+                                template.Close();
+                                System.IO.File.Delete(tempFileName);
                                 throw ex3;
                             }
                         }
@@ -1498,9 +1497,9 @@ namespace GenericFormsDLL
                 if (s[0] == "connector" && s.Length > 1)
                 {
                     // Fields named "connector#<key>" whose key contains "signature" are drawn from
-                    // globalAnswers[key], on the first page only. A missing key throws
-                    // KeyNotFoundException.
-                    if (s[1].Contains("signature"))
+                    // globalAnswers[key], on the first page only. A field without an answer is
+                    // left empty.
+                    if (s[1].Contains("signature") && globalAnswers.ContainsKey(s[1]))
                     {
                         PopulateSignature(currentField, globalAnswers[s[1]], pdfDoc.Pages[0]);
                     }
