@@ -47,17 +47,27 @@ namespace Tests
         public void LoadingListsTheCategoriesAndSavingWritesTheValue()
         {
             ServiceDatabase();
+            TestService.ServiceSql("INSERT INTO SystemParam (cParam, cValue, cCategory) VALUES ('Blank', '1', ' '), ('Short', '2', 'a')");
+            TestService.ServiceSql("UPDATE SystemParam SET cValue = 'Maybe' WHERE cParam = 'DebugMode'");
             var form = Open();
             var tree = Control<AdvancedTree>(form, "paramtree");
 
-            Assert.Equal(new[] { "Email", "Forms", "General", "Message server", "Mobile database" }, tree.Nodes.Cast<Node>().Select(n => (string)n.Tag));
+            Assert.Equal(new[] { "Email", "Forms", "General", "Message server", "Mobile database", "Uncategorized" }, tree.Nodes.Cast<Node>().Select(n => (string)n.Tag));
+            Assert.Equal("Short", Parameter(tree, "Uncategorized", "Short")["cParam"]);
+            Assert.Equal("Blank", Parameter(tree, "Uncategorized", "Blank")["cParam"]);
             tree.SelectedNode = Parameter(tree, "Forms", "PDFOutput");
             Assert.Equal("PDFOutput", Control<TextBox>(form, "paramName").Text);
             Control<TextBox>(form, "paramValueTextBox").Text = "/tmp/forms";
+            // a category row clicked before Save leaves the parameter to save as it was
+            tree.SelectedNode = tree.Nodes.Cast<Node>().First();
             using (Support.CloseDialogs())
                 Control<Button>(form, "saveValueButton").PerformClick();
 
             Assert.Equal("/tmp/forms", TestService.ServiceSql("SELECT cValue FROM SystemParam WHERE cParam = 'PDFOutput'"));
+            // a drop-down whose value is none of its own saves nothing until one is chosen
+            tree.SelectedNode = Parameter(tree, "General", "DebugMode");
+            Control<Button>(form, "saveValueButton").PerformClick();
+            Assert.Equal("Maybe", TestService.ServiceSql("SELECT cValue FROM SystemParam WHERE cParam = 'DebugMode'"));
             form.Close();
         }
 
@@ -77,6 +87,11 @@ namespace Tests
             onKeyPress.Invoke(valueBox, new object[] { digit });
             Assert.True(letter.Handled);
             Assert.False(digit.Handled);
+            // a folder parameter after it takes any text
+            tree.SelectedNode = Parameter(tree, "Forms", "PDFOutput");
+            letter = new KeyPressEventArgs('x');
+            onKeyPress.Invoke(valueBox, new object[] { letter });
+            Assert.False(letter.Handled);
 
             tree.SelectedNode = Parameter(tree, "General", "DebugMode");
             var dropBox = Control<ComboBox>(form, "paramValueDropBox");

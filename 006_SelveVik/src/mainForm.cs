@@ -169,9 +169,10 @@ namespace SelveVik
 
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // In SQLite mode connection is null and this call throws, which the empty catch
-            // covers.
+            // Only the connection of the mode in use is set; closing the other throws, which the
+            // empty catch covers.
             try { connection.Close(); } catch { }
+            try { liteconnection.Close(); } catch { }
         }
 
         private void mainForm_SizeChanged(object sender, EventArgs e)
@@ -296,7 +297,7 @@ namespace SelveVik
                     {
                         SQLiteCommand cmd = null;
                         if (cat == "Uncategorized")
-                            cmd = new SQLiteCommand("select * from SystemParam where cCategory is null order by cCategory asc, cParam asc", liteconnection);
+                            cmd = new SQLiteCommand("select * from SystemParam where cCategory is null or replace(cCategory, ' ', '') not like '__%' order by cCategory asc, cParam asc", liteconnection);
                         else
                         {
                             cmd = new SQLiteCommand("select * from SystemParam where cCategory = @category order by cCategory asc, cParam asc", liteconnection);
@@ -337,7 +338,7 @@ namespace SelveVik
                     {
                         System.Data.SqlClient.SqlCommand cmd = null;
                         if (cat == "Uncategorized")
-                            cmd = new System.Data.SqlClient.SqlCommand("select * from SystemParam where cCategory is null or cCategory=' ' or cCategory='' order by cCategory asc, cParam asc", connection);
+                            cmd = new System.Data.SqlClient.SqlCommand("select * from SystemParam where cCategory is null or replace(cCategory, ' ', '') not like '__%' order by cCategory asc, cParam asc", connection);
                         else
                         {
                             cmd = new System.Data.SqlClient.SqlCommand("select * from SystemParam where cCategory = @category order by cCategory asc, cParam asc", connection);
@@ -507,9 +508,13 @@ namespace SelveVik
             }
 
 
+            // A drop-down with no value chosen has nothing to save.
+            if (paramValueDropBox.Visible && paramValueDropBox.SelectedItem == null)
+                return;
+
             // The visible control decides whether the drop-down selection or the text box is
-            // saved. Either way the value is sent as a string.
-            SaveParamValue(paramtree.SelectedNode, ((System.Object)paramtree.SelectedNode["cParam"]).ToString(), (paramValueDropBox.Visible ? paramValueDropBox.SelectedItem : (System.Object)paramValueTextBox.Text).ToString());
+            // saved. Either way the value is sent as a string, to the parameter last selected.
+            SaveParamValue(lastSelectedNode, ((System.Object)lastSelectedNode["cParam"]).ToString(), (paramValueDropBox.Visible ? paramValueDropBox.SelectedItem : (System.Object)paramValueTextBox.Text).ToString());
 
         }
 
@@ -571,6 +576,7 @@ namespace SelveVik
                         paramValueDropBox.Visible = false;
                         browseButton.Visible = true;
                         fileBrowse = true;
+                        numberOnlyValue = false;
 
                         paramValueTextBox.Anchor = (AnchorStyles.Top | AnchorStyles.Left);
                         // This is the same anchor swap, but the box stops short of the Browse
@@ -590,6 +596,7 @@ namespace SelveVik
                         paramValueTextBox.Visible = true;
                         browseButton.Visible = true;
                         fileBrowse = false;
+                        numberOnlyValue = false;
 
                         paramValueTextBox.Anchor = (AnchorStyles.Top | AnchorStyles.Left);
                         paramValueTextBox.Width = browseButton.Location.X - 17;
@@ -621,6 +628,7 @@ namespace SelveVik
                         paramValueDropBox.Visible = false;
                         paramValueTextBox.Visible = true;
                         browseButton.Visible = false;
+                        numberOnlyValue = false;
                     }
                     #endregion
 
@@ -810,8 +818,11 @@ namespace SelveVik
             notiTimer.Stop();
             DBstatusLabel.Text = text;
             notiTimer.Interval = notificationLength;
-            notiTimer.Tick += new System.EventHandler((object send, EventArgs ex) =>
-            { DBstatusLabel.Text = (DBstatusLabel.Text = "DB Connection: " + (connection != null ? connection.State.ToString() : liteconnection.State.ToString())); notiTimer.Stop(); });
+            // Each handler removes itself once it has run, so handlers do not pile up.
+            System.EventHandler restore = null;
+            restore = new System.EventHandler((object send, EventArgs ex) =>
+            { DBstatusLabel.Text = (DBstatusLabel.Text = "DB Connection: " + (connection != null ? connection.State.ToString() : liteconnection.State.ToString())); notiTimer.Stop(); notiTimer.Tick -= restore; });
+            notiTimer.Tick += restore;
             notiTimer.Start();
         }
 
