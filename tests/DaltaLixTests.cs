@@ -47,6 +47,27 @@ namespace Tests
         }
 
         [Fact]
+        public void AFileThatIsNotExtractedKeepsTheZipAndTheNamedServiceIsStartedAgain()
+        {
+            string root = Support.NewFolder();
+            Support.NewEventLog();
+            string app = Directory.CreateDirectory(Path.Combine(root, "app")).FullName;
+            Environment.SetEnvironmentVariable("SERVICE_STATE_DIR", root);
+            // the named service does not stop in time (here: it is stopped already), and no other name is installed
+            File.WriteAllText(Path.Combine(root, "LorraLor Mobile Connector"), "Stopped");
+            // a folder where the new program should go
+            Directory.CreateDirectory(Path.Combine(app, "App.exe"));
+            string zip = Path.Combine(root, "update.zip");
+            using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+                using (var w = new StreamWriter(archive.CreateEntry("App.exe").Open())) w.Write("App.exe");
+
+            RunUpdater(zip, Path.Combine(app, "App.exe"), "LorraLor Mobile Connector");
+
+            Assert.True(File.Exists(zip));
+            Assert.Equal("Running", File.ReadAllText(Path.Combine(root, "LorraLor Mobile Connector")));
+        }
+
+        [Fact]
         public void AZipThatCannotBeLoadedIsLoggedAndLeftInPlace()
         {
             string root = Support.NewFolder(), log = Support.NewEventLog();

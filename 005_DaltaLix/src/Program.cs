@@ -24,6 +24,7 @@ namespace DaltaLix
             else
             {
                 var service = new Service(@arguments[2]);
+                var namedService = service;
                     
                 if (!service.Stop() && arguments[2] == "LorraLor Mobile Connector")
                 {
@@ -33,7 +34,9 @@ namespace DaltaLix
                     {
                         WriteInfo("Service doesn't seem to be called LorraLorMobile");
                         service = new Service("LorraLor Mobile");
-                        service.Stop();
+                        // When no other name stops either, the named service is the one started again.
+                        if (!service.Stop())
+                            service = namedService;
                     }
                 }
 
@@ -78,6 +81,8 @@ namespace DaltaLix
             }
 
             List<int> exeFileLocations = new List<int>();
+            // Set when a file is not extracted: the update zip is then kept, so the update can be run again.
+            bool extractFailed = false;
             
             try
             {
@@ -111,6 +116,7 @@ namespace DaltaLix
                         catch (Exception)
                         {
                             WriteError("Error extracting " + za.Files[fileIndex].FullName);
+                            extractFailed = true;
                         }
                     }
                 }
@@ -118,6 +124,7 @@ namespace DaltaLix
             catch (Exception e)
             {
                 WriteError("Reboot required\r\n" + e.ToString());
+                extractFailed = true;
             }
 
             if (File.Exists(@appFolder + Path.DirectorySeparatorChar + "files_to_delete.txt"))
@@ -161,23 +168,30 @@ namespace DaltaLix
                     File.Delete(@appFolder + Path.DirectorySeparatorChar + "files_to_delete.txt");
                     WriteInfo("Done");
                 }
-                catch (IOException e)
+                catch (Exception e)
                 {
                     WriteError("Couldn't delete file: " + @appFolder + Path.DirectorySeparatorChar + "files_to_delete.txt");
                     WriteError("Failed to delete\r\n" + e.ToString());
                 }
             }
 
-            try
+            if (extractFailed)
             {
-                WriteInfo("Deleting update zip file");
-                File.Delete(zipFile);
-                WriteInfo("Done");
+                WriteError("Update zip kept, as some files were not extracted: " + zipFile);
             }
-            catch (IOException e)
+            else
             {
-                WriteError("Error\r\n" + e.ToString());
-                WriteError("Couldn't delete file: " + zipFile);
+                try
+                {
+                    WriteInfo("Deleting update zip file");
+                    File.Delete(zipFile);
+                    WriteInfo("Done");
+                }
+                catch (Exception e)
+                {
+                    WriteError("Error\r\n" + e.ToString());
+                    WriteError("Couldn't delete file: " + zipFile);
+                }
             }
 
             WriteInfo("ProcessZipUpdate complete");
