@@ -69,7 +69,7 @@ namespace Tests
 
             counter.Value = 99;
 
-            Assert.Contains("Message ID '99' not found on the queue.", File.ReadAllText(Application.StartupPath + "text.xml"));
+            Assert.Contains("Message ID '99' not found on the queue.", File.ReadAllText(Path.Combine(Application.StartupPath, "text.xml")));
             main.Close();
         }
 

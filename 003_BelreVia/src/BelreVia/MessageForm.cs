@@ -78,9 +78,9 @@ namespace BelreVia
             System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
             try
             {
-                doc.LoadXml(String.Format("<error><info>{0}</info></error>", text, Environment.NewLine));
-                doc.Save(Application.StartupPath + "text.xml");
-                webBrowserMsg.Navigate(Application.StartupPath + "text.xml");
+                doc.LoadXml(String.Format("<error><info>{0}</info></error>", System.Security.SecurityElement.Escape(text), Environment.NewLine));
+                doc.Save(Path.Combine(Application.StartupPath, "text.xml"));
+                webBrowserMsg.Navigate(Path.Combine(Application.StartupPath, "text.xml"));
             }
             catch { }
         }
