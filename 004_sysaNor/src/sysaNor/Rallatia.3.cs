@@ -741,7 +741,7 @@ namespace sysaNor
             {
                 // A timestamp that is not in milliseconds is parsed as a date string here, and on
                 // failure the date becomes today. A millisecond one is left to the next block.
-                if ((ldate == "" | ldate == string.Empty) && !long.TryParse(doc.SelectSingleNode(@"action/@timestamp").Value, out long ms)) ldate = DateTime.Parse(doc.SelectSingleNode(@"action/@timestamp").Value).ToString(@"dd/MM/yyyy");
+                if ((ldate == "" | ldate == string.Empty) && !long.TryParse(doc.SelectSingleNode(@"action/@timestamp").Value, out _)) ldate = DateTime.Parse(doc.SelectSingleNode(@"action/@timestamp").Value).ToString(@"dd/MM/yyyy");
             }
             catch (Exception)
             {
