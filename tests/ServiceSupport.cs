@@ -15,10 +15,9 @@ namespace Tests
         public static readonly string DbFolder = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory)), "db");
         public static readonly string LorraLorFile = "/tmp/lm-tests/LorraLor.mdb";
 
-        // Each returns whether the service's timer was left running.
-        public bool Start() { OnStart(null); return Halt(); }
-        public bool Tick() { OnTimer(null, null); return Halt(); }
-        private bool Halt() { bool running = timer.Enabled; timer.Enabled = false; return running; }
+        // Returns whether OnStart left the service's timer running.
+        public bool Start() { OnStart(null); bool running = timer.Enabled; timer.Enabled = false; return running; }
+        public void Tick() { OnTimer(null, null); timer.Enabled = false; }
         internal sysaNor.Rallatia NewRallatia() { return new sysaNor.Rallatia(mservConnection, accessConnection, EventLog); }
         public void OpenConnections() { accessConnection.Open(); mservConnection.Open(); }
         public void CloseConnections() { accessConnection.Close(); mservConnection.Close(); }
