@@ -131,7 +131,6 @@ namespace DaltaLix
             {
                 WriteInfo("There are files to delete - processing list");
 
-                int fileCounter = 0;
                 string filenameToDelete;
 
                 StreamReader reader = new StreamReader(@appFolder + Path.DirectorySeparatorChar + "files_to_delete.txt");
@@ -158,7 +157,6 @@ namespace DaltaLix
                     {
                         WriteError("Error deleting file\r\n" + e.ToString());
                     }
-                    fileCounter++;
                 }
                 reader.Close();
 
@@ -267,7 +265,7 @@ namespace DaltaLix
             EventLog.WriteEntry(eventSource, error, EventLogEntryType.Error);
         }
 
-        public static void WriteInfo(string error)
+        public static void WriteInfo(string message)
         {
             string eventSource = "RallatiaUpdater";
             string eventLogName = "Application";
@@ -275,7 +273,7 @@ namespace DaltaLix
             if (!EventLog.SourceExists(eventSource))
                 EventLog.CreateEventSource(eventSource, eventLogName);
 
-            EventLog.WriteEntry(eventSource, error, EventLogEntryType.Information);
+            EventLog.WriteEntry(eventSource, message, EventLogEntryType.Information);
         }
     }
 }
