@@ -99,7 +99,7 @@ namespace BelreVia
             this.messageIDCounter.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
             this.messageIDCounter.UpDownAlign = Resco.Controls.NumericUpDown.UpDownAlignment.Right;
             this.messageIDCounter.UpDownWidth = 30;
-            this.messageIDCounter.ValueChanged += new System.EventHandler(this.numericUpDown1_ValueChanged);
+            this.messageIDCounter.ValueChanged += new System.EventHandler(this.messageIDCounter_ValueChanged);
             // 
             // getMessageButton
             // 

@@ -78,7 +78,7 @@ namespace BelreVia
             System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
             try
             {
-                doc.LoadXml(String.Format("<error><info>{0}</info></error>", System.Security.SecurityElement.Escape(text), Environment.NewLine));
+                doc.LoadXml(String.Format("<error><info>{0}</info></error>", System.Security.SecurityElement.Escape(text)));
                 doc.Save(Path.Combine(Application.StartupPath, "text.xml"));
                 webBrowserMsg.Navigate(Path.Combine(Application.StartupPath, "text.xml"));
             }
@@ -103,7 +103,7 @@ namespace BelreVia
             return -1;
         }
 
-        private void numericUpDown1_ValueChanged(object sender, EventArgs e)
+        private void messageIDCounter_ValueChanged(object sender, EventArgs e)
         {
             loadSelectedMessage();
         }
