@@ -20,7 +20,7 @@ namespace SelveVik
 
         public bool connected = false;
         public bool debugmode = false;
-        public bool captilizeDropdown = true;
+        public bool capitalizeDropdown = true;
 
         public Node lastSelectedNode = null;
         private System.Windows.Forms.Timer notiTimer = new System.Windows.Forms.Timer();
@@ -152,7 +152,7 @@ namespace SelveVik
                             // GetProcessById throws ArgumentException once no process has this id,
                             // so the editor closes within about one tick (1000 ms) of the launcher
                             // exiting.
-                            Process pid = System.Diagnostics.Process.GetProcessById(Convert.ToInt32(whoLaunchedMe));
+                            System.Diagnostics.Process.GetProcessById(Convert.ToInt32(whoLaunchedMe));
                         }
                         catch (ArgumentException)
                         {
@@ -167,7 +167,7 @@ namespace SelveVik
             catch { }
         }
 
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void mainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Only the connection of the mode in use is set; closing the other throws, which the
             // empty catch covers.
@@ -514,7 +514,7 @@ namespace SelveVik
 
             // The visible control decides whether the drop-down selection or the text box is
             // saved. Either way the value is sent as a string, to the parameter last selected.
-            SaveParamValue(lastSelectedNode, ((System.Object)lastSelectedNode["cParam"]).ToString(), (paramValueDropBox.Visible ? paramValueDropBox.SelectedItem : (System.Object)paramValueTextBox.Text).ToString());
+            SaveParamValue(lastSelectedNode, lastSelectedNode["cParam"].ToString(), (paramValueDropBox.Visible ? paramValueDropBox.SelectedItem : paramValueTextBox.Text).ToString());
 
         }
 
@@ -551,7 +551,7 @@ namespace SelveVik
                         paramValueDropBox.Visible = true;
                         paramValueTextBox.Visible = false;
 
-                        // Allowed values are '|'-separated. With captilizeDropdown each shows its
+                        // Allowed values are '|'-separated. With capitalizeDropdown each shows its
                         // first letter upper and the rest lower, so "yES|no" shows "Yes" and "No".
                         // An empty segment, as in "a||b" or an empty cAllowedValues, throws on
                         // curVal[0], and the catch below reports it.
@@ -560,7 +560,7 @@ namespace SelveVik
                         for (int i = 0; i < allowedValues.Length; i++)
                         {
                             string curVal = allowedValues[i];
-                            ListItem li = new ListItem(new Resco.Controls.AdvancedComboBox.Mapping(new string[] { "Text" })) { ["Text"] = captilizeDropdown ? curVal[0].ToString().ToUpper() + curVal.Substring(1).ToLower() : curVal };
+                            ListItem li = new ListItem(new Resco.Controls.AdvancedComboBox.Mapping(new string[] { "Text" })) { ["Text"] = capitalizeDropdown ? curVal[0].ToString().ToUpper() + curVal.Substring(1).ToLower() : curVal };
                             paramValueDropBox.Items.Add(li);
 
                             // The current value is preselected by a case-insensitive match.
@@ -753,8 +753,7 @@ namespace SelveVik
 
         private Node AddCategoryToTree(string _cCategory)
         {
-            Node n = new Node();
-            n = new Node(new Resco.Controls.AdvancedTree.Mapping(new string[] { "cCategory" }));
+            Node n = new Node(new Resco.Controls.AdvancedTree.Mapping(new string[] { "cCategory" }));
             n["cCategory"] = _cCategory != null && _cCategory.Length >= 1 ? _cCategory : "Uncategorized";
             n.Tag = _cCategory != null && _cCategory.Length >= 1 ? _cCategory : "Uncategorized";
             // Template indexes follow the designer order: 0 categoryTemplate, 1 paramTemplate, 2
@@ -783,18 +782,18 @@ namespace SelveVik
                 TemplateIndex = 1,
                 SelectedTemplateIndex = 2,
 
-                ["cParam"] = _cParam == null ? "N/A" : (System.Object)_cParam,
-                ["cValue"] = _cValue == null ? "N/A" : (System.Object)_cValue,
-                ["cCategory"] = _cCategory == null ? "N/A" : (System.Object)_cCategory,
-                ["cDescription"] = _cDescription == null ? "N/A" : (System.Object)_cDescription,
-                ["lSystem"] = (System.Object)_lSystem,
-                ["cType"] = _cType == null ? "N/A" : (System.Object)_cType,
-                ["cAllowedValues"] = _cAllowedValues == null ? "N/A" : (System.Object)_cAllowedValues
+                ["cParam"] = _cParam == null ? "N/A" : _cParam,
+                ["cValue"] = _cValue == null ? "N/A" : _cValue,
+                ["cCategory"] = _cCategory == null ? "N/A" : _cCategory,
+                ["cDescription"] = _cDescription == null ? "N/A" : _cDescription,
+                ["lSystem"] = _lSystem,
+                ["cType"] = _cType == null ? "N/A" : _cType,
+                ["cAllowedValues"] = _cAllowedValues == null ? "N/A" : _cAllowedValues
             };
 
             // In debug mode the shown description is replaced by a dump of the row's columns.
             if (paramDebug)
-                n["cDescription"] = (System.Object)String.Format("Parameter Columns\n------------------------------------------------\ncParam: {0}\ncCategory: {1}\ncDescription: {2}\nlSystem: {3}\ncValue: {4}\ncAllowedValues: {5}", n["cParam"], n["cCategory"], n["cDescription"], n["lSystem"], n["cValue"], n["cAllowedValues"]);
+                n["cDescription"] = String.Format("Parameter Columns\n------------------------------------------------\ncParam: {0}\ncCategory: {1}\ncDescription: {2}\nlSystem: {3}\ncValue: {4}\ncAllowedValues: {5}", n["cParam"], n["cCategory"], n["cDescription"], n["lSystem"], n["cValue"], n["cAllowedValues"]);
 
             // A null parent puts the node at the top level.
             if (_addUnder == null)
@@ -821,7 +820,7 @@ namespace SelveVik
             // Each handler removes itself once it has run, so handlers do not pile up.
             System.EventHandler restore = null;
             restore = new System.EventHandler((object send, EventArgs ex) =>
-            { DBstatusLabel.Text = (DBstatusLabel.Text = "DB Connection: " + (connection != null ? connection.State.ToString() : liteconnection.State.ToString())); notiTimer.Stop(); notiTimer.Tick -= restore; });
+            { DBstatusLabel.Text = "DB Connection: " + (connection != null ? connection.State.ToString() : liteconnection.State.ToString()); notiTimer.Stop(); notiTimer.Tick -= restore; });
             notiTimer.Tick += restore;
             notiTimer.Start();
         }
@@ -872,9 +871,9 @@ namespace SelveVik
         {
             if (numberOnlyValue)
             {
-                // Only digits and backspace (char 8) pass, so minus signs and decimal points
+                // Only digits and backspace pass, so minus signs and decimal points
                 // cannot be typed. Text pasted in does not go through KeyPress.
-                if (char.IsDigit(e.KeyChar) || (e.KeyChar == (char)8))
+                if (char.IsDigit(e.KeyChar) || (e.KeyChar == '\b'))
                     e.Handled = false;
                 else
                     e.Handled = true;
