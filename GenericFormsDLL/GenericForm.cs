@@ -536,8 +536,8 @@ namespace GenericFormsDLL
                                                 {
                                                     // The answer must be exactly "yyyy-MM-dd HH:mm:ss".
                                                     // Anything else leaves the field unchanged.
-                                                    DateTime dt1 = DateTime.ParseExact(currentAnswer, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-                                                    ((PDFTextBoxField)currentField).Value = dt1.ToString("dd/MM/yyyy") + " " + dt1.ToString("HH:mm");
+                                                    DateTime answerDate = DateTime.ParseExact(currentAnswer, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                                                    ((PDFTextBoxField)currentField).Value = answerDate.ToString("dd/MM/yyyy") + " " + answerDate.ToString("HH:mm");
                                                 }
                                                 catch (Exception ex)
                                                 {
@@ -553,8 +553,8 @@ namespace GenericFormsDLL
                                                 {
                                                     // For example, "2020-01-31" is written as
                                                     // "31/01/2020". Any other format is ignored.
-                                                    DateTime dt1 = DateTime.ParseExact(currentAnswer, "yyyy-MM-dd", CultureInfo.InvariantCulture);
-                                                    ((PDFTextBoxField)currentField).Value = dt1.ToString("dd/MM/yyyy");
+                                                    DateTime answerDate = DateTime.ParseExact(currentAnswer, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                                                    ((PDFTextBoxField)currentField).Value = answerDate.ToString("dd/MM/yyyy");
                                                 }
                                                 catch (Exception ex)
                                                 {
@@ -638,10 +638,10 @@ namespace GenericFormsDLL
                                                     // when it exists. Otherwise the option label from
                                                     // the question text is written into the field as
                                                     // text.
-                                                    PDFField dd1 = currentPage.Form.Fields[pdfValue + "-" + currentAnswer.Trim()];
-                                                    if (dd1 != null && dd1 is PDFCheckBoxField)
+                                                    PDFField optionField = currentPage.Form.Fields[pdfValue + "-" + currentAnswer.Trim()];
+                                                    if (optionField != null && optionField is PDFCheckBoxField)
                                                     {
-                                                        ((PDFCheckBoxField)dd1).Checked = true;
+                                                        ((PDFCheckBoxField)optionField).Checked = true;
                                                     }
                                                     else
                                                     {
@@ -652,8 +652,8 @@ namespace GenericFormsDLL
                                                         var Options = currentQuestion.Substring((currentQuestion.IndexOf("|") + 1));
                                                         var splitOptions = Options.Split('_');
 
-                                                        dd1 = currentPage.Form.Fields[pdfValue];
-                                                        if (dd1 != null && dd1 is PDFTextBoxField) ((PDFTextBoxField)dd1).Text = splitOptions[index];
+                                                        optionField = currentPage.Form.Fields[pdfValue];
+                                                        if (optionField != null && optionField is PDFTextBoxField) ((PDFTextBoxField)optionField).Text = splitOptions[index];
 
                                                         if (currentField != null && currentField is PDFTextBoxField) ((PDFTextBoxField)currentField).Value = splitOptions[index];
 
@@ -665,15 +665,15 @@ namespace GenericFormsDLL
                                         case "checkbox":
                                             try
                                             {
-                                                PDFCheckBoxField cb2 = ((PDFCheckBoxField)currentField);
+                                                PDFCheckBoxField checkBox = ((PDFCheckBoxField)currentField);
                                                 if (currentAnswer == "Y")
                                                 {
-                                                    cb2.Checked = true;
+                                                    checkBox.Checked = true;
                                                 }
                                                 else
                                                 {
                                                     // Any answer other than exactly "Y" clears the box.
-                                                    cb2.Checked = false;
+                                                    checkBox.Checked = false;
                                                 }
                                             }
                                             catch (Exception ex)
@@ -682,14 +682,14 @@ namespace GenericFormsDLL
                                                 {
                                                     // A field that is not a checkbox gets the text "Yes"
                                                     // or "No" instead.
-                                                    PDFTextBoxField tb1 = ((PDFTextBoxField)currentField);
+                                                    PDFTextBoxField textBox = ((PDFTextBoxField)currentField);
                                                     if (currentAnswer == "Y")
                                                     {
-                                                        tb1.Text = "Yes";
+                                                        textBox.Text = "Yes";
                                                     }
                                                     else
                                                     {
-                                                        tb1.Text = "No";
+                                                        textBox.Text = "No";
                                                     }
                                                 }
                                                 catch (Exception ii)
@@ -754,11 +754,11 @@ namespace GenericFormsDLL
                                                 int index = -1;
                                                 if (int.TryParse(currentAnswer.Trim(), out index) && index != -1)
                                                 {
-                                                    PDFField dd1 = currentPage.Form.Fields[pdfValue + "-" + currentAnswer.Trim()];
+                                                    PDFField optionField = currentPage.Form.Fields[pdfValue + "-" + currentAnswer.Trim()];
 
-                                                    if (dd1 != null && dd1 is PDFCheckBoxField)
+                                                    if (optionField != null && optionField is PDFCheckBoxField)
                                                     {
-                                                        ((PDFCheckBoxField)dd1).Checked = true;
+                                                        ((PDFCheckBoxField)optionField).Checked = true;
                                                     }
                                                     else
                                                     {
@@ -768,8 +768,8 @@ namespace GenericFormsDLL
 
 
 
-                                                        dd1 = currentPage.Form.Fields[pdfValue];
-                                                        if (dd1 != null && dd1 is PDFTextBoxField) ((PDFTextBoxField)dd1).Text = splitOptions[index];
+                                                        optionField = currentPage.Form.Fields[pdfValue];
+                                                        if (optionField != null && optionField is PDFTextBoxField) ((PDFTextBoxField)optionField).Text = splitOptions[index];
                                                     }
 
                                                 }
@@ -1142,15 +1142,15 @@ namespace GenericFormsDLL
                 if (isCustom)
                 {
                     // We need to do some form specfic works in a custom class
-                    customform cf = new customform();
+                    customform customForm = new customform();
 
-                    cf.PopulateCustomSection(doc, formNode, section, template, currentPage, customXML, new customform.AddPage(AddPage));
+                    customForm.PopulateCustomSection(doc, formNode, section, template, currentPage, customXML, new customform.AddPage(AddPage));
                 }
 
             }
             // Loop through global document collection, run connector PopulateForm on each document, then populate form with populate form
 
-            foreach (PDFDocument pdfDocCollection in pdfDocuments)
+            foreach (PDFDocument pageDocument in pdfDocuments)
             {
 
                 // Run the population instructions for the concrete PDF specific parts of the PDF Document
@@ -1159,7 +1159,7 @@ namespace GenericFormsDLL
                 // Each page document goes through the caller's connector first. Its returned
                 // document, which may be a different object, is the one that gets flattened and
                 // saved.
-                PDFDocument pdfConDocument = ConPopForm(pdfDocCollection);
+                PDFDocument pdfConDocument = ConPopForm(pageDocument);
                 // Run the default PDF method to do signatures and pinned fields
                 WriteErrorLog("PopulateForm call");
 
@@ -1276,7 +1276,7 @@ namespace GenericFormsDLL
                 // signature.
                 foreach (string line in lines)
                 {
-                    LineToDraw l1 = new LineToDraw();
+                    LineToDraw lineToDraw = new LineToDraw();
 
                     string[] lineCoordinates = line.Split(',');
 
@@ -1284,20 +1284,20 @@ namespace GenericFormsDLL
                     // draw from 4,4 to 37,4
                     if (lineCoordinates.Length == 4)
                     {
-                        l1.StartX = int.Parse(lineCoordinates[0].ToString());
-                        if (l1.StartX < minX) { minX = l1.StartX; }
-                        if (l1.StartX > maxX) { maxX = l1.StartX; }
-                        l1.StartY = int.Parse(lineCoordinates[1].ToString());
-                        if (l1.StartY < minY) { minY = l1.StartY; }
-                        if (l1.StartY > maxY) { maxY = l1.StartY; }
-                        l1.EndX = int.Parse(lineCoordinates[2].ToString());
-                        if (l1.EndX < minX) { minX = l1.EndX; }
-                        if (l1.EndX > maxX) { maxX = l1.EndX; }
-                        l1.EndY = int.Parse(lineCoordinates[3].ToString());
-                        if (l1.EndY < minY) { minY = l1.EndY; }
-                        if (l1.EndY > maxY) { maxY = l1.EndY; }
+                        lineToDraw.StartX = int.Parse(lineCoordinates[0].ToString());
+                        if (lineToDraw.StartX < minX) { minX = lineToDraw.StartX; }
+                        if (lineToDraw.StartX > maxX) { maxX = lineToDraw.StartX; }
+                        lineToDraw.StartY = int.Parse(lineCoordinates[1].ToString());
+                        if (lineToDraw.StartY < minY) { minY = lineToDraw.StartY; }
+                        if (lineToDraw.StartY > maxY) { maxY = lineToDraw.StartY; }
+                        lineToDraw.EndX = int.Parse(lineCoordinates[2].ToString());
+                        if (lineToDraw.EndX < minX) { minX = lineToDraw.EndX; }
+                        if (lineToDraw.EndX > maxX) { maxX = lineToDraw.EndX; }
+                        lineToDraw.EndY = int.Parse(lineCoordinates[3].ToString());
+                        if (lineToDraw.EndY < minY) { minY = lineToDraw.EndY; }
+                        if (lineToDraw.EndY > maxY) { maxY = lineToDraw.EndY; }
 
-                        linesToDraw.Add(l1);
+                        linesToDraw.Add(lineToDraw);
                     }
 
                 }
@@ -1316,13 +1316,13 @@ namespace GenericFormsDLL
 
                 for (int lineCount = 0; lineCount < linesToDraw.Count; lineCount++)
                 {
-                    LineToDraw l1 = (LineToDraw)linesToDraw[lineCount];
+                    LineToDraw lineToDraw = (LineToDraw)linesToDraw[lineCount];
 
                     // Each point is shifted by the padded minimum, so for example 4,4 becomes 3,3.
-                    answer = answer + (l1.StartX - minX) + ",";
-                    answer = answer + (l1.StartY - minY) + ",";
-                    answer = answer + (l1.EndX - minX) + ",";
-                    answer = answer + (l1.EndY - minY) + ";";
+                    answer = answer + (lineToDraw.StartX - minX) + ",";
+                    answer = answer + (lineToDraw.StartY - minY) + ",";
+                    answer = answer + (lineToDraw.EndX - minX) + ",";
+                    answer = answer + (lineToDraw.EndY - minY) + ";";
                 }
 
                 // recalculate max x and y into sig width and height.
@@ -1399,14 +1399,14 @@ namespace GenericFormsDLL
         /// Callback function to add another page from a template
         /// </summary>
         /// <param name="template">The PDF template</param>
-        /// <param name="pagnum">The page number to add from</param>
+        /// <param name="pageNumber">The page number to add from</param>
         /// <returns>A PDFPage</returns>
-        public PDFPage AddPage(PDFFile template, int pagnum)
+        public PDFPage AddPage(PDFFile template, int pageNumber)
         {
-            // Used as the custom-form callback. pagnum is a 0-based template index, and the added
+            // Used as the custom-form callback. pageNumber is a 0-based template index, and the added
             // page becomes the current page.
             PDFDocument pdfDocTemp = new PDFDocument();
-            pdfDocTemp.Pages.Insert(0, template.ExtractPage(pagnum));
+            pdfDocTemp.Pages.Insert(0, template.ExtractPage(pageNumber));
             pdfDocuments.Add(pdfDocTemp);
             currentPage = (PDFDocument)pdfDocuments[pdfDocuments.Count - 1];
 
@@ -1457,21 +1457,21 @@ namespace GenericFormsDLL
         /// <param name="fieldPrefix">Field Prefix</param>
         private void GetNextField(string fieldPrefix)
         {
-            foreach (PDFField fld1 in currentPage.Form.Fields)
+            foreach (PDFField field in currentPage.Form.Fields)
             {
-                WriteToLog("GetNextField: comparing: " + fld1.Name + " to " + fieldPrefix + "#");
+                WriteToLog("GetNextField: comparing: " + field.Name + " to " + fieldPrefix + "#");
                 // Fields are visited in form order, and the first empty textbox whose name starts
                 // with "<prefix>#" is taken. When none is empty, currentField keeps its previous
                 // value.
-                if (fld1.Name.StartsWith(fieldPrefix + "#"))
+                if (field.Name.StartsWith(fieldPrefix + "#"))
                 {
                     try
                     {
-                        PDFTextBoxField pdfFld = (PDFTextBoxField)fld1;
-                        if (pdfFld.Text == "")
+                        PDFTextBoxField textBoxField = (PDFTextBoxField)field;
+                        if (textBoxField.Text == "")
                         {
-                            currentField = fld1;
-                            WriteToLog("GetNextField: found field with prefix:" + fieldPrefix + " fieldname:" + fld1.Name);
+                            currentField = field;
+                            WriteToLog("GetNextField: found field with prefix:" + fieldPrefix + " fieldname:" + field.Name);
                             break;
                         }
                     }

@@ -7,7 +7,7 @@ namespace GenericFormsDLL {
         /// <summary>
         /// Callback the section populator can call to add a page to the template.
         /// </summary>
-        public delegate PDFPage AddPage(PDFFile template, int pagnum);
+        public delegate PDFPage AddPage(PDFFile template, int pageNumber);
 
         /// <summary>
         /// Empty body, so the document and pages stay unchanged.

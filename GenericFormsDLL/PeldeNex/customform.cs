@@ -6,7 +6,7 @@ namespace PeldeNex {
         /// <summary>
         /// Always returns an empty string; the connection, job id and event log are never used.
         /// </summary>
-        public static string GetCustomForm(SqlConnection mimeTraconnection, string jobid, EventLog theEventlog) {
+        public static string GetCustomForm(SqlConnection connection, string jobid, EventLog theEventlog) {
             return "";
         }
     }
