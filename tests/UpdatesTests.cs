@@ -75,7 +75,7 @@ namespace Tests
             Directory.CreateDirectory(db);
             File.Delete(Path.Combine(db, "rallatia.db3"));
             File.Delete(Path.Combine(db, "emptyrallatia.db3"));
-            TestService.Sql(Path.Combine(db, "emptyrallatia.db3"), File.ReadAllText(Path.Combine(Support.RepoRoot, "004_sysaNor", "db", "emptyrallatia.sql")));
+            TestService.Sql(Path.Combine(db, "emptyrallatia.db3"), File.ReadAllText(Path.Combine(Support.RepoRoot, "sysaNor", "db", "emptyrallatia.sql")));
             Lorralor("UPDATE tblCompany SET M_PDADB = 'BLD'");
             Lorralor("INSERT INTO tblPart (M_PartKey, M_PartCode, M_Description, M_UpdateFlag) VALUES (7, 'P7', 'Valve & seal', 'Add'), (8, 'P8', 'Seal', NULL)");
             Lorralor("INSERT INTO tblAssetCheck (M_ModelKey, M_CheckKey, M_CheckType, M_Description) VALUES (1, 1, '1', 'Valve A) left')");
