@@ -54,12 +54,12 @@ namespace sysaNor
             int ret = 0;
             // Each call opens its own connection to the file and replaces any connection already
             // on the command.
-            using (SQLiteConnection dbcircuitbreakers = new SQLiteConnection("Data Source=" + dbpath + ";"))
+            using (SQLiteConnection db = new SQLiteConnection("Data Source=" + dbpath + ";"))
             {
-                cmd.Connection = dbcircuitbreakers;
-                dbcircuitbreakers.Open();
+                cmd.Connection = db;
+                db.Open();
                 ret = cmd.ExecuteNonQuery();
-                dbcircuitbreakers.Close();
+                db.Close();
             }
             return ret;
         }
@@ -69,9 +69,7 @@ namespace sysaNor
         /// </summary>
         public static int NonQuery(SQLiteCommand cmd)
         {
-            int ret = 0;
-            ret = cmd.ExecuteNonQuery();
-            return ret;
+            return cmd.ExecuteNonQuery();
         }
 
 
@@ -153,8 +151,8 @@ namespace sysaNor
         {
             try
             {
-                string curent = DB.GetSystemParameter(dbpath, name);
-                if (curent == string.Empty)
+                string current = DB.GetSystemParameter(dbpath, name);
+                if (current == string.Empty)
                 {
                     DB.SaveSystemParameter(dbpath, name, value);
                 }

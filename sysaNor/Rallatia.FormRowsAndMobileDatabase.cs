@@ -518,9 +518,9 @@ namespace sysaNor
                 }
 
             }
-            catch (Exception zz)
+            catch (Exception ex)
             {
-                WriteErrorLog("CreateMobRow: find row:" + zz.ToString());
+                WriteErrorLog("CreateMobRow: find row:" + ex.ToString());
             }
             finally
             {

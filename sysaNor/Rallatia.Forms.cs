@@ -20,7 +20,6 @@ using O2S.Components.PDF4NET.Forms;
 using O2S.Components.PDF4NET.Graphics;
 // email
 using System.Net.Mail;
-//Compression
 
 namespace sysaNor
 {

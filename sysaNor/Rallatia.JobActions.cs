@@ -84,20 +84,19 @@ namespace sysaNor
                         // another form on the same job stay in the queue.
                         foreach (DataRow dr2 in dt2.Rows)
                         {
-                            string intFormID = string.Empty;
-                            string intJob = string.Empty;
+                            string sectionFormID = string.Empty;
+                            string sectionJob = string.Empty;
                             XmlDocument doc3 = new XmlDocument();
                             try
                             {
                                 doc3.LoadXml((string)dr2["cMessage"]);
                                 XmlNode nod2 = doc3.SelectSingleNode("/MTYMessage/action/@jobno");
                                 if (nod2 == null) nod2 = doc3.SelectSingleNode("/MTYMessage/action/@jobnum");
-                                intJob = nod2.Value;
-                                intFormID = doc3.SelectSingleNode("/MTYMessage/action/extra/section/@userformsID").Value;
-                                string jformid = doc3.SelectSingleNode("/MTYMessage/action/extra/section/@userformsID").Value;
+                                sectionJob = nod2.Value;
+                                sectionFormID = doc3.SelectSingleNode("/MTYMessage/action/extra/section/@userformsID").Value;
 
                                 // Is this section part of the current form?
-                                if ((intJob == sJob) && (intFormID == removeFormID))
+                                if ((sectionJob == sJob) && (sectionFormID == removeFormID))
                                 {
                                     XmlNode currnode = doc3.SelectSingleNode("/MTYMessage/action/extra/section");
                                     XmlNode importnode = doc2.ImportNode(doc3.SelectSingleNode("/MTYMessage/action/extra/section"), true);
@@ -272,12 +271,12 @@ namespace sysaNor
                             doc3.LoadXml((string)dr2["cMessage"]);
                             XmlNode nod2 = doc3.SelectSingleNode("/MTYMessage/action/@jobno");
                             if (nod2 == null) nod2 = doc3.SelectSingleNode("/MTYMessage/action/@jobnum");
-                            string intJob = nod2.Value;
-                            string intFormID = string.Empty;
+                            string sectionJob = nod2.Value;
+                            string sectionFormID = string.Empty;
 
                             try
                             {
-                                intFormID = doc3.SelectSingleNode("/MTYMessage/action/extra/section/@userformsID").Value;
+                                sectionFormID = doc3.SelectSingleNode("/MTYMessage/action/extra/section/@userformsID").Value;
                             }
                             catch (Exception ex)
                             {
@@ -285,7 +284,7 @@ namespace sysaNor
                             }
 
                             // Is this section part of the current form?
-                            if (intJob == sJob && intFormID == formID)
+                            if (sectionJob == sJob && sectionFormID == formID)
                             {
                                 updateInQStatus((long)dr2["iMessageId"], InboxItemStatus.Processed.ToString());
                             }

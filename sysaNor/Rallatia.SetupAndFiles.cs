@@ -691,15 +691,15 @@ namespace sysaNor
         /// <summary>
         /// Copies the changed rows of a table to the mobile database
         /// </summary>
-        /// <param name="rallatiasdf">The SQLLite connection</param>        
+        /// <param name="mobileConnection">The SQLLite connection</param>        
         /// <param name="tableName">The table Name</param>
         /// <param name="keyNames">The column names that describe the keys</param>
         /// <param name="queryextra">Extra filter to add to the query.</param>
         /// <returns>True to indicate a record/records were changed or replication record added.</returns>
-        private bool MobileDBTable(SQLiteConnection rallatiasdf, string tableName, string[] keyNames, string queryextra)
+        private bool MobileDBTable(SQLiteConnection mobileConnection, string tableName, string[] keyNames, string queryextra)
         {
             //Get list of columns from SQLite database as this table will always exist there
-            SQLiteCommand mycmdGetColumnsMobile = new SQLiteCommand("SELECT * FROM " + tableName, rallatiasdf);
+            SQLiteCommand mycmdGetColumnsMobile = new SQLiteCommand("SELECT * FROM " + tableName, mobileConnection);
             // The query is run only to read column names from the SQLite table; no rows are used.
             SQLiteDataReader rdrMobileTable = mycmdGetColumnsMobile.ExecuteReader();
             string[] columnNames = new string[rdrMobileTable.FieldCount];
@@ -709,7 +709,7 @@ namespace sysaNor
             }
             rdrMobileTable.Close();
 
-            return MobileDBTable(rallatiasdf, tableName, keyNames, queryextra, columnNames);
+            return MobileDBTable(mobileConnection, tableName, keyNames, queryextra, columnNames);
         }
 
         /// <summary>
@@ -717,13 +717,13 @@ namespace sysaNor
         /// SQLLite has the same columns to say that it only copies what it can.  This to me is a major issue in
         /// that if a column is removed/missed out ... it just fails and no-one is any wiser.
         /// </summary>
-        /// <param name="rallatiasdf">The SQLLite connection</param>        
+        /// <param name="mobileConnection">The SQLLite connection</param>        
         /// <param name="tableName">The table Name</param>
         /// <param name="keyNames">The column names that describe the keys</param>
         /// <param name="queryextra">Extra filter to add to the query.</param>
         /// <param name="columnNames">The column names that are used in the SQLLite table.</param>
         /// <returns>True to indicate a record/records were changed or replication record added.</returns>
-        private bool MobileDBTable(SQLiteConnection rallatiasdf, string tableName, string[] keyNames, string queryextra, string[] columnNames)
+        private bool MobileDBTable(SQLiteConnection mobileConnection, string tableName, string[] keyNames, string queryextra, string[] columnNames)
         {
             bool addToUpdateLog = false;
 
@@ -737,7 +737,7 @@ namespace sysaNor
             {
                 // The update flag is cleared only for rows that were written to the mobile
                 // database. Rows that failed keep their flag and are picked up on the next pass.
-                if (CreateMobRow(rallatiasdf, tableName, keyNames, columnNames, row))
+                if (CreateMobRow(mobileConnection, tableName, keyNames, columnNames, row))
                 {
                     addToUpdateLog = true;
                     SetUpdateFlag(tableName, keyNames, row, " ");
@@ -758,7 +758,7 @@ namespace sysaNor
             foreach (DataRow row in myDataSet.Tables[0].Rows)
             {
                 //Do delete
-                if (DeleteMobileRow(rallatiasdf, tableName, keyNames, row))
+                if (DeleteMobileRow(mobileConnection, tableName, keyNames, row))
                 {
                     addToUpdateLog = true;
                 }

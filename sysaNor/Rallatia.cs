@@ -324,7 +324,7 @@ namespace sysaNor
             {
                 OleDbCommand resetCmd0 = new OleDbCommand("delete * from tblJobStatusHistory where M_JobCode = @job AND M_StatusKey = @StatusKey", accessConnection);
                 resetCmd0.Parameters.Add("@job", OleDbType.VarChar).Value = jobNo;
-                resetCmd0.Parameters.Add("@StatusKey", OleDbType.Integer).Value = 13;
+                resetCmd0.Parameters.Add("@StatusKey", OleDbType.Integer).Value = (int)MobileJobStatusCodes.ARRIVED;
                 try
                 {
                     resetCmd0.ExecuteNonQuery();
@@ -339,7 +339,7 @@ namespace sysaNor
             //always remove hold status
             OleDbCommand resetCmd = new OleDbCommand("delete * from tblJobStatusHistory where M_JobCode = @job AND M_StatusKey = @StatusKey", accessConnection);
             resetCmd.Parameters.Add("@job", OleDbType.VarChar).Value = jobNo;
-            resetCmd.Parameters.Add("@StatusKey", OleDbType.Integer).Value = 10;
+            resetCmd.Parameters.Add("@StatusKey", OleDbType.Integer).Value = (int)MobileJobStatusCodes.PENDING;
             try
             {
                 resetCmd.ExecuteNonQuery();
@@ -367,14 +367,13 @@ namespace sysaNor
                     if (reader.Read())
                     {
                         statusDate = ((DateTime)reader["M_ActionDateTime"]).ToString("dd/MM/yyyy HH:mm");
-                        string dateTime = statusDate.ToString();
                         string statusdescription = GetStatusDesc(int.Parse(status));
                         //so update the job with this status and the job status fields.
                         OleDbCommand cmd3 = new OleDbCommand("update tblJob set M_LatestStatusKey = @StatusKey, M_LatestStatusDescription = @StatusDescription, M_LatestStatusNotes= @StatusNotes, M_LatestActionDateTime = @ActionDateTime where M_JobCode = @job", accessConnection);
                         cmd3.Parameters.Add("@StatusKey", OleDbType.Integer).Value = status;
                         cmd3.Parameters.Add("@StatusDescription", OleDbType.VarChar).Value = statusdescription;
                         cmd3.Parameters.Add("@StatusNotes", OleDbType.VarChar).Value = reader["M_StatusNotes"];
-                        cmd3.Parameters.AddWithValue("@ActionDateTime", dateTime);
+                        cmd3.Parameters.AddWithValue("@ActionDateTime", statusDate);
                         cmd3.Parameters.Add("@job", OleDbType.VarChar).Value = jobNo;
                         try
                         {
@@ -541,9 +540,9 @@ namespace sysaNor
                     if (jobNoInDB.Equals(jobNo) && formTypeIdInDB.Equals(formTypeId))
                     {
                         XmlNode extra = sectionMessageDoc.SelectSingleNode("/MTYMessage/action/extra/section");
-                        XmlNode foo = messageDoc.ImportNode(sectionMessageDoc.SelectSingleNode("/MTYMessage/action/extra/section"), true);
-                        ((XmlElement)foo).SetAttribute("iMessageID", Convert.ToString((Int64)row["iMessageID"], 10));
-                        newform.AppendChild(foo);
+                        XmlNode importedSection = messageDoc.ImportNode(sectionMessageDoc.SelectSingleNode("/MTYMessage/action/extra/section"), true);
+                        ((XmlElement)importedSection).SetAttribute("iMessageID", Convert.ToString((Int64)row["iMessageID"], 10));
+                        newform.AppendChild(importedSection);
                         updated++;                        
                     }
                 }
