@@ -61,11 +61,11 @@ namespace BrilaTix
             docSend.Save(Path.GetTempPath() + "\\testuser.xml");
 
             String strSendXml = docSend.OuterXml;
-            Socket postData = new Socket();
+            Socket socket = new Socket();
 
             try
             {
-                strResponse = postData.PostData(this.strUserRequest, strSendXml);
+                strResponse = socket.PostData(this.strUserRequest, strSendXml);
 
                 docRecv.LoadXml(strResponse);
                 docRecv.Save(Path.GetTempPath() + "\\response.xml");
@@ -109,11 +109,11 @@ namespace BrilaTix
             docSend.Save(Path.GetTempPath() + "\\testuser.xml");
 
             String strSendXml = docSend.OuterXml;
-            Socket postData = new Socket();
+            Socket socket = new Socket();
 
             try
             {
-                strResponse = postData.PostData(this.strUserRequest, strSendXml);
+                strResponse = socket.PostData(this.strUserRequest, strSendXml);
 
                 docRecv.LoadXml(strResponse);
                 docRecv.Save(Path.GetTempPath() + "\\response.xml");
@@ -162,11 +162,11 @@ namespace BrilaTix
             eleNode.SetAttribute("UserID", iUserID.ToString());
 
             String strSendXml = docSend.OuterXml;
-            Socket postData = new Socket();
+            Socket socket = new Socket();
 
             try
             {
-                strResponse = postData.PostData(this.strUserRequest, strSendXml);
+                strResponse = socket.PostData(this.strUserRequest, strSendXml);
 
                 docRecv.LoadXml(strResponse);
 
