@@ -475,8 +475,6 @@ namespace sysaNor
 
         public Boolean MuserJobExists(int iUserId, string sJob)
         {
-            bool retVal = false;
-            SQLiteDataReader rdrUserJob = null;
             try
             {
                 string sqlUserJob = "SELECT cJob FROM MUserJob WHERE iUserID = @userid AND cJob = @job";

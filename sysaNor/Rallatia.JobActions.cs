@@ -818,9 +818,6 @@ namespace sysaNor
 
         private string ProcessJobCancel(int iUserID, long iMessageID, string sMessage)
         {
-            string eqnumbers = "";
-            DateTime ta = (DateTime.Now);
-            DateTime eta = (DateTime.Now);
             XmlDocument doc = new XmlDocument();
             string status = InboxItemStatus.Processed.ToString();
             doc.LoadXml(sMessage); // parse the message
